@@ -10,23 +10,6 @@ using System.Threading.Tasks;
 
 namespace GalriTix.Core
 {
-    public enum RunPhase
-    {
-        Idle,
-        Preparing,
-        WaitingForHotkey,
-        Booting,
-        LeadIn,
-        Capturing,
-        Analyzing,
-        Closing,
-        Launching,
-        WaitingForGame,
-        Complete,
-        Failed,
-        Aborted,
-    }
-
     public class RunnerStatus
     {
         public RunPhase Phase { get; set; }
@@ -350,7 +333,7 @@ namespace GalriTix.Core
 
                 int okCount = completed.Count(r => string.IsNullOrEmpty(r.Error));
                 message = _abort ? "Aborted after " + okCount + " completed run(s)." : okCount + " of " + jobs.Count + " run(s) completed.";
-                Report(_abort ? RunPhase.Aborted : RunPhase.Complete, _abort ? "Aborted" : "Benchmark complete", message);
+                Report(_abort ? RunPhase.Aborted : RunPhase.Done, _abort ? "Aborted" : "Benchmark complete", message);
 
                 // ----------------------------------------------------------
 

@@ -134,7 +134,7 @@ namespace GalriTix.Core
         /// the detected value; null leaves the existing value as is. Returns the count
         /// written; throws if any of the selected override.json files can't be read first,
         /// so nothing gets half-applied.</summary>
-        public static int WriteOverride(IEnumerable<RunResult> runs, string device, string label, string display, string check)
+        public static int WriteOverride(IEnumerable<RunResult> runs, string device, string label = null, string display = null, string check = null)
         {
             var folders = (runs ?? Enumerable.Empty<RunResult>())
                           .Where(r => r != null && !string.IsNullOrEmpty(r.Folder) && Directory.Exists(r.Folder)).ToList();

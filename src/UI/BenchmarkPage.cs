@@ -127,7 +127,7 @@ namespace GalriTix.UI
             _pc.AddWide(_pcInfo, Theme.S(150));
 
             // ===== right column: action + live status =====
-            _start = Ui.Btn("Start benchmark", delegate { StartClicked(); }, accent: true, width: 0);
+            _start = Ui.Btn("Start benchmark", delegate { StartClicked(); }, primary: true, width: 0);
             _start.Height = Theme.S(56);
             _loadCurrent = Ui.Btn("Load the game's current settings", delegate { LoadCurrentFromGame(); }, width: 0);
             _presetsCard = new Card("Presets", "Settings, route, length and passes in one pick");
@@ -312,7 +312,7 @@ namespace GalriTix.UI
             using (var dlg = new PresetDialog(sel != null && !sel.BuiltIn ? sel.Name : "",
                                               sel?.Note ?? "",
                                               desk || (sel?.DesktopResolution ?? false),
-                                              allowDesktop: desk))
+                                              desktopEnabled: desk))
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 var name = dlg.PresetName;

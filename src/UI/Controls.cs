@@ -207,7 +207,7 @@ namespace GalriTix.UI {
         bool _laying;
         class Row { public Control Label; public Control Ctrl; public int Height; public bool Wide; public Control Hint; public bool Hidden; }
 
-        public Card(string title, string subtitle = null) {
+        public Card(string title = null, string subtitle = null) {
             Title = title; Subtitle = subtitle;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = Theme.Surface; ForeColor = Theme.Text;

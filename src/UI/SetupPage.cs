@@ -268,7 +268,7 @@ namespace GalriTix.UI
             c.PresentMonExtraArgs = _pmArgs.Text.Trim();
             c.LeadInSeconds = (int)_lead.Value;
             c.GameStartTimeoutSeconds = (int)_timeout.Value;
-            c.CloseAfterRun = _close.SelectedIndex == 1 ? CloseMode.Force : _close.SelectedIndex == 2 ? CloseMode.LeaveRunning : CloseMode.Close;
+            c.CloseAfterRun = _close.SelectedIndex == 1 ? CloseMode.Force : _close.SelectedIndex == 2 ? CloseMode.LeaveRunning : CloseMode.Graceful;
             c.RestoreSettingsAfterSession = _restore.Checked;
             c.WriteScalabilityGroups = _sg.Checked;
             c.BeepCues = _beep.Checked;
