@@ -366,7 +366,7 @@ namespace GalriTix.Core
                         {
                             // Waits up to 12 hours for this process, then up to 120 s more in case
                             // another game process is still up.
-                            try { g!.WaitForExit(12 * 3600 * 1000); } catch { }
+                            try { for (var w = Stopwatch.StartNew(); !SafeHasExited(g) && w.Elapsed.TotalHours < 12;) Thread.Sleep(500); } catch { }
                             WaitNoGame(120);
                             // Verify before restoring: restoring overwrites the ini that
                             // verification reads.
@@ -1352,7 +1352,7 @@ namespace GalriTix.Core
                     game.Refresh();
                     // Graceful only if the window accepted the close and the process exited within
                     // 25 s.
-                    if (game.CloseMainWindow() && game.WaitForExit(25000)) graceful = true;
+                    if (game.CloseMainWindow() && SpinWait.SpinUntil(() => SafeHasExited(game), 25000)) graceful = true;
                 }
             }
             catch { }
