@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace GalriTix.Core
 {
@@ -70,12 +71,20 @@ namespace GalriTix.Core
         public static AppConfig Load()
         {
             var c = Json.Load<AppConfig>(AppPaths.ConfigFile);
-            if (c != null) return c;
+            if (c != null)
+            {
+                Log.Info("Settings loaded from config.json");
+                return c;
+            }
+            if (File.Exists(AppPaths.ConfigFile)) Log.Warn("config.json could not be read — using the default settings");
+            else Log.Info("No config.json yet — using the default settings");
             c = new AppConfig();
             try
             {
-                c.GameExe = GameLocator.FindGameExe() ?? "";
+                string exe = GameLocator.FindGameExe();
+                c.GameExe = exe ?? "";
                 c.SaveGamesDir = GameLocator.SaveGamesDirFor(c.GameExe) ?? "";
+                Log.Info(exe != null ? "Game found at " + exe : "Game not found in the Steam libraries");
             }
             catch (Exception ex) { Log.Warn("Game detection failed: " + ex.Message); }
             return c;

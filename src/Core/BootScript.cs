@@ -148,7 +148,7 @@ public static class BootScript
                 "key" => Args(p, 1, 2) ?? KeyName(p[1], out s.Vk) ?? (p.Length > 2 ? Millis(p[2], out s.Ms) : null),
                 "hold" => Args(p, 2, 2) ?? KeyName(p[1], out s.Vk) ?? Millis(p[2], out s.Ms),
                 "mouse" => Args(p, 2, 2) ?? Counts(p[1], out s.Dx) ?? Counts(p[2], out s.Dy),
-                _ => "unknown command '" + p[0] + "' (use waitwindow, focus, wait, key, hold, click, mouse)",
+                _ => "unknown command '" + p[0] + "'",
             };
             if (s.Cmd == "key" && p.Length <= 2) s.Ms = TapMs;
             if (err != null) errors.Add("Line " + s.Line + ": " + err);
@@ -190,7 +190,7 @@ public static class BootScript
     static string? KeyName(string v, out int vk)
     {
         if (KeyNames.TryGetValue(v, out vk)) return null;
-        return "unknown key '" + v + "' (ENTER, ESC, SPACE, W/A/S/D, UP/DOWN/LEFT/RIGHT, F1–F8, F11, F12, letters, digits)";
+        return "unknown key '" + v + "'";
     }
 
     static bool IsExtended(int vk) => vk is VK_LEFT or VK_UP or VK_RIGHT or VK_DOWN;

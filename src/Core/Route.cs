@@ -22,7 +22,7 @@ public class Route
 
     public void Save(string path)
     {
-        var f = new RouteFile {Version = 1, Name = Name, LengthMs = Math.Round(LengthMs, 2)};
+        var f = new RouteFile {Version = 1, Name = Name, LengthMs = Math.Round(LengthMs, 2), Events = new List<double[]>()};
         // One short numeric array per event, [T, kind, A, B, extended], so a file of thousands of
         // mouse moves stays one line per event.
         foreach (var e in Events)
@@ -76,12 +76,12 @@ public class Route
         return r;
     }
 
-    /// <summary>The .route file as stored.</summary>
+    /// <summary>The .route file as stored. Events stays null when a file has none, so other JSON isn't taken for an empty route.</summary>
     public class RouteFile
     {
         public int Version {get; set;}
         public string Name {get; set;} = "";
         public double LengthMs {get; set;}
-        public List<double[]> Events {get; set;} = new();
+        public List<double[]> Events {get; set;}
     }
 }

@@ -46,7 +46,7 @@ public sealed class RouteRecorder : IDisposable
         if (!Register(RIDEV_INPUTSINK, _window.Handle))
         {
             int err = Marshal.GetLastWin32Error();
-            _window.DestroyHandle();
+            _window.Dispose();
             _window = null;
             throw new Win32Exception(err, "RegisterRawInputDevices failed (" + err + ")");
         }
@@ -81,7 +81,7 @@ public sealed class RouteRecorder : IDisposable
         Recording = false;
         if (_window == null) return;
         try {Register(RIDEV_REMOVE, IntPtr.Zero);} catch {}
-        try {_window.DestroyHandle();} catch {}
+        try {_window.Dispose();} catch {}
         _window = null;
     }
 
@@ -164,14 +164,21 @@ public sealed class RouteRecorder : IDisposable
         _events.Add(new InputEvent {T = t, Kind = InputKind.Key, A = vk, B = up ? 0 : 1, Extended = ext});
     }
 
-    /// <summary>A never-shown window that is the raw input target.</summary>
-    sealed class SinkWindow : NativeWindow
+    /// <summary>
+    /// A never-shown form that is the raw input target. A form rather than a bare NativeWindow:
+    /// Mono's NativeWindow.DestroyHandle throws for a window that isn't a control's.
+    /// </summary>
+    sealed class SinkWindow : Form
     {
         readonly RouteRecorder _owner;
         public SinkWindow(RouteRecorder owner)
         {
             _owner = owner;
-            CreateHandle(new CreateParams {Caption = "GalriTix route recorder", Width = 1, Height = 1});
+            Text = "GalriTix route recorder";
+            ShowInTaskbar = false;
+            FormBorderStyle = FormBorderStyle.None;
+            Size = new System.Drawing.Size(1, 1);
+            CreateHandle();
         }
 
         protected override void WndProc(ref Message m)

@@ -19,7 +19,7 @@ namespace GalriTix.UI
     {
         readonly Card _presetsCard, _orderCard, _sessionCard;
         readonly DarkCombo _order;
-        readonly FitLabel _summary;
+        readonly FitLabel _summary, _orderNote;
         readonly FlatButton _start;
         readonly List<(BenchPreset preset, CheckBox check)> _rows = new List<(BenchPreset, CheckBox)>();
         bool _running;
@@ -39,8 +39,13 @@ namespace GalriTix.UI
             _order.SelectedIndex = 1;
             _order.SelectedIndexChanged += delegate { UpdateSummary(); };
             _orderCard.AddWide(_order, Theme.S(28));
-            _orderCard.AddNote("The game starts again whenever the settings change: interleaved, that is usually every " +
-                               "pass. Presets with fewer passes sit out the later rounds.", Theme.Faint);
+            _orderNote = new FitLabel
+            {
+                Text = "The game starts again whenever the settings change: interleaved, that is usually every pass. " +
+                       "Presets with fewer passes sit out the later rounds.",
+                Font = Theme.Small, ForeColor = Theme.Faint, MaxLines = 4, LineHeight = Theme.S(18)
+            };
+            _orderCard.AddWide(_orderNote, Theme.S(34));
 
             _sessionCard = new Card("Session");
             _summary = new FitLabel { Font = Theme.Small, ForeColor = Theme.Muted, MaxLines = 14, LineHeight = Theme.S(18) };
@@ -56,6 +61,8 @@ namespace GalriTix.UI
         {
             // Two columns: the preset list, then start, order and the session summary.
             int w1 = (int)(width * 0.55), w2 = width - w1 - Gap;
+            // The wrapping texts take the height their lines need at the column's width.
+            _orderCard.SetRowHeight(_orderNote, _orderNote.HeightFor(w2 - _orderCard.Padding.Horizontal));
             _sessionCard.SetRowHeight(_summary, _summary.HeightFor(w2 - _sessionCard.Padding.Horizontal));
             int lh = Stack(x, y, w1, _presetsCard);
             int rh = Stack(x + w1 + Gap, y, w2, _start, _orderCard, _sessionCard);
@@ -116,8 +123,9 @@ namespace GalriTix.UI
                 string route = run.Route == RouteKind.RecordedRoute ? "route " + Path.GetFileNameWithoutExtension(run.RouteFile)
                              : run.Route == RouteKind.CameraPan ? "camera pan"
                              : run.Route == RouteKind.WalkAndPan ? "walk + pan" : "manual";
-                string text = p.Resolve(deskW, deskH).Describe() + "  ·  " + route + (missing ? " (not on this PC)" : "") +
-                              "  ·  " + run.DurationSeconds + " s × " + Math.Max(1, run.Repetitions) + (run.WarmupPass ? " + warm-up" : "");
+                // How it runs first: a long settings description is what gets cut off.
+                string text = route + (missing ? " (not on this PC)" : "") + "  ·  " + run.DurationSeconds + " s × " +
+                              Math.Max(1, run.Repetitions) + (run.WarmupPass ? " + warm-up" : "") + "  ·  " + p.Resolve(deskW, deskH).Describe();
                 return (text, missing);
             }
             catch (Exception ex) { return ("Unreadable preset: " + ex.Message, true); }

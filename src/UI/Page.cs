@@ -20,7 +20,7 @@ namespace GalriTix.UI
         /// <summary>Set by the page at the end of its constructor; layout waits for it.</summary>
         protected bool IsReady { get; set; }
         /// <summary>Below this width the page scrolls sideways instead of squeezing its columns.</summary>
-        public int MinInnerWidth { get; set; } = Theme.S(900);
+        public int MinInnerWidth { get; set; } = Theme.S(860);
         /// <summary>Space between cards.</summary>
         public int Gap { get; } = Theme.S(20);
         /// <summary>Margin around the content.</summary>
