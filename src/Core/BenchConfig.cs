@@ -188,10 +188,10 @@ namespace GalriTix.Core
                 if (v >= 0) c.Details[d.Key] = Clamp(v, 0, 4);
             }
             int preset = Int(PresetKey, -1);
-            if (preset >= 0 && preset <= 5) c.Preset = preset;
+            if (preset >= 0 && preset <= 4) c.Preset = preset;
             else
             {
-                // No usable overall level: all details alike give that level, otherwise Custom.
+                // Custom or no usable overall level: all details alike give that level, otherwise Custom.
                 var levels = c.Details.Values.Distinct().ToList();
                 c.Preset = levels.Count == 1 ? levels[0] : levels.Count == 0 ? 4 : 5;
             }
