@@ -70,11 +70,7 @@ namespace GalriTix.UI
         }
 
         /// <summary>MainForm calls this whenever the page opens: presets saved meanwhile show up, ticks stay.</summary>
-        public void OnShown()
-        {
-            LoadPresets();
-            DoLayout();
-        }
+        public void OnShown() => LoadPresets();
 
         /// <summary>Start is off while a session runs.</summary>
         public void SetRunning(bool running)
