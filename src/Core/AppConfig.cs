@@ -62,7 +62,7 @@ namespace GalriTix.Core
         public string DeviceName { get; set; } = "";
 
         // ---- Benchmark page state ----
-        public BenchConfig LastBench { get; set; }
+        public BenchConfig LastBench { get; set; } = new BenchConfig();
         public RunOptions LastRun { get; set; }
         public bool FirstRunTipsShown { get; set; }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace GalriTix.Core;
 
@@ -42,8 +43,9 @@ public class Route
                 throw new InvalidDataException("Bad event " + (r.Events.Count + 1) + " in " + path);
             r.Events.Add(new InputEvent {T = a[0], Kind = (InputKind)(int)a[1], A = (int)a[2], B = (int)a[3], Extended = a.Length > 4 && a[4] != 0});
         }
-        // The events are played in time order, so a hand-edited file is sorted here.
-        r.Events.Sort((x, y) => x.T.CompareTo(y.T));
+        // The events are played in time order, so a hand-edited file is sorted here; the sort is
+        // stable, so a down and its up recorded at the same time keep their order.
+        r.Events = r.Events.OrderBy(e => e.T).ToList();
         if (r.Events.Count > 0) r.LengthMs = Math.Max(r.LengthMs, r.Events[r.Events.Count - 1].T);
         return r;
     }

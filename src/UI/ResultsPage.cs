@@ -588,7 +588,21 @@ namespace GalriTix.UI
             // Copies the live panel as laid out at this moment, so the image matches what is on
             // screen.
             _detail.DrawToBitmap(bmp, new Rectangle(Theme.S(24), head, _detail.Width, _detail.Height));
+            // Mono's DrawToBitmap paints the panel alone, not its children (Windows' paints them too).
+            if (Type.GetType("Mono.Runtime") != null) DrawChildren(_detail, bmp, Theme.S(24), head);
             return bmp;
+        }
+
+        /// <summary>Paints the visible children of c into bmp, back to front, with c's top left at (x, y).</summary>
+        static void DrawChildren(Control c, Bitmap bmp, int x, int y)
+        {
+            for (int i = c.Controls.Count - 1; i >= 0; i--)
+            {
+                var k = c.Controls[i];
+                if (!k.Visible) continue;
+                k.DrawToBitmap(bmp, new Rectangle(x + k.Left, y + k.Top, k.Width, k.Height));
+                DrawChildren(k, bmp, x + k.Left, y + k.Top);
+            }
         }
 
         void SaveImage()

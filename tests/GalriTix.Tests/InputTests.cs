@@ -33,6 +33,12 @@ namespace GalriTix.Tests
                         new InputEvent {T = 4100, Kind = InputKind.Key, A = VK_W, B = 0},
                     },
                 };
+                // A click whose down and up fell in the same millisecond, amid enough moves that the
+                // sort isn't a plain insertion sort: it loads in the file's order, down first.
+                for (int i = 0; i < 16; i++)
+                    route.Events.Insert(2 + i, new InputEvent {T = 100 + i * 40, Kind = InputKind.MouseMove, A = i});
+                route.Events.InsertRange(10, new[] {new InputEvent {T = 400, Kind = InputKind.MouseButton, A = 1, B = 1},
+                                                    new InputEvent {T = 400, Kind = InputKind.MouseButton, A = 1, B = 0}});
                 // Stored the way MainForm stores a recording.
                 string file = Path.Combine(dir, Fmt.SafeFile(route.Name, 60) + ".route");
                 route.Save(file);

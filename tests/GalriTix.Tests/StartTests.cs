@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -7,7 +9,7 @@ using Xunit;
 
 namespace GalriTix.Tests
 {
-    /// <summary>The program's start: the main window with its five pages, as Program.Main opens it.</summary>
+    /// <summary>The main window, as Program.Main opens it: its five pages, and a run's picture from Results.</summary>
     [Collection("AppFolder")]
     public class StartTests
     {
@@ -29,6 +31,32 @@ namespace GalriTix.Tests
             }
             Assert.True(File.Exists(AppPaths.LogFile));
             f.Close();
+        }
+
+        [Fact]
+        public void SavedRunSavesAsAnImageWithItsBody()
+        {
+            var frames = Enumerable.Range(0, 600).Select(i => i % 50 == 0 ? 33.3 : 16.7).ToList();
+            var run = new RunResult { Folder = ResultStore.NewFolder("Image test"), Label = "Image test", Started = DateTime.Now,
+                                      Stats = FrameStats.Compute(frames), FrameTimes = frames, FpsSeries = FrameStats.FpsSeries(frames, 500) };
+            run.Id = Path.GetFileName(run.Folder);
+            try
+            {
+                ResultStore.Save(run);
+                using var f = new MainForm();
+                f.Show();
+                f.ShowResults(run);
+                for (int i = 0; i < 20; i++) Application.DoEvents();
+                using var bmp = f.Results.RenderCard();
+                // The body, between the branded header and footer: its tiles, charts and cards
+                // give it more than the panel's one background colour.
+                var colours = new HashSet<int>();
+                for (int y = Theme.S(76); y < bmp.Height - Theme.S(46); y += 2)
+                    for (int x = Theme.S(24); x < bmp.Width - Theme.S(24); x += 2) colours.Add(bmp.GetPixel(x, y).ToArgb());
+                Assert.True(colours.Count > 1);
+                f.Close();
+            }
+            finally { Directory.Delete(run.Folder, true); }
         }
     }
 }
