@@ -8,6 +8,9 @@ using Xunit;
 
 namespace GalriTix.Tests
 {
+    /// <summary>PresentMon's CSV and finding the game. The FindGameExe tests rewrite Steam's registry value,
+    /// which AppConfig.Load reads, so they share its collection.</summary>
+    [Collection("AppFolder")]
     public class CaptureTests : IDisposable
     {
         const string Header = "Application,ProcessID,SwapChainAddress,PresentRuntime,SyncInterval,PresentFlags,AllowsTearing,PresentMode,FrameType," +

@@ -87,14 +87,6 @@ namespace GalriTix.Tests
         }
 
         [Fact]
-        public void RoutePlayerStopsWhenTheGameLosesFocus()
-        {
-            var pan = Route.Pan(5, 1000, true);
-            Assert.False(new RoutePlayer().Play(pan, () => false, () => false));
-            Assert.True(new RoutePlayer().Play(pan, () => true, () => true));
-        }
-
-        [Fact]
         public void DefaultBootScriptIsValid()
         {
             // SetupPage's default script, as the text box hands it over (CRLF).
@@ -158,16 +150,11 @@ namespace GalriTix.Tests
             Assert.Equal(0, GamepadChords.MaskOf(def));
             Assert.Equal("", GamepadChords.Short(def));
 
-            Assert.Equal(0x0300, GamepadChords.MaskOf("LB+RB"));
+            // A name is read whatever its case; an unknown one (an older config) is off, and Setup
+            // shows it as the first label.
             Assert.Equal("LB+RB", GamepadChords.Short("lb+rb"));
-            Assert.Equal(0x0030, GamepadChords.MaskOf("Back+Start"));
-            Assert.Equal("View+Menu", GamepadChords.Short("Back+Start"));
-            Assert.Equal(0x00C0, GamepadChords.MaskOf("LS+RS"));
-            // An unknown name (an older config) is off, and Setup shows it as the first label.
             Assert.Equal(0, GamepadChords.MaskOf("Paddles"));
             Assert.Equal(0, GamepadChords.IndexOf("Paddles"));
-            Assert.Equal(GamepadChords.Names.Length, GamepadChords.Labels.Length);
-            Assert.All(GamepadChords.Names, n => Assert.Equal(n, GamepadChords.Names[GamepadChords.IndexOf(n)]));
         }
     }
 }

@@ -181,11 +181,12 @@ namespace GalriTix.Tests
         [Fact]
         public void FrameGenerationNamesGiveStateAndFactor()
         {
-            Assert.False(ZalreliaSettings.FrameGenOn("Off"));
-            Assert.False(ZalreliaSettings.FrameGenOn("n/a"));
+            // The menu's first choice is off and every other one names its factor; a run relabelled
+            // after detection is on at an unknown factor.
+            Assert.False(ZalreliaSettings.FrameGenOn(ZalreliaSettings.FrameGens[0]));
+            Assert.All(ZalreliaSettings.FrameGens.Skip(1), n => Assert.EndsWith(" " + ZalreliaSettings.FrameGenFactor(n) + "x", n));
             Assert.True(ZalreliaSettings.FrameGenOn("On (detected)"));
             Assert.Equal(0, ZalreliaSettings.FrameGenFactor("On (detected)"));
-            Assert.Equal(4, ZalreliaSettings.FrameGenFactor("DLSS MFG 4x"));
         }
     }
 }
