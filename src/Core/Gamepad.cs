@@ -209,7 +209,7 @@ public sealed class GamepadWatcher : IDisposable
 /// <summary>xinput1_4.dll (Windows 8 and later).</summary>
 public static class XInput
 {
-    public const uint ERROR_SUCCESS = 0, ERROR_DEVICE_NOT_CONNECTED = 1167;
+    public const uint ERROR_SUCCESS = 0;
 
     static bool? _available;
 

@@ -66,7 +66,6 @@ namespace GalriTix.Core
 
         public static void Save(BenchPreset p)
         {
-            if (p.BuiltIn) throw new InvalidOperationException("Built-in presets can't be overwritten; save it under another name.");
             var file = PathFor(p.Name);
             Json.Save(file, p);
             p.FilePath = file;
@@ -75,7 +74,6 @@ namespace GalriTix.Core
         /// <summary>User presets only: deletes the preset's file.</summary>
         public static void Delete(BenchPreset p)
         {
-            if (p.BuiltIn) throw new InvalidOperationException("'" + p.Name + "' is built in and can't be removed.");
             var file = string.IsNullOrEmpty(p.FilePath) ? PathFor(p.Name) : p.FilePath;
             if (File.Exists(file)) File.Delete(file);
         }

@@ -172,7 +172,7 @@ namespace GalriTix.UI
             var per = new List<(BenchConfig cfg, RunOptions run, int reps)>();
             foreach (var p in presets)
             {
-                var run = p.ResolveRun().Clone();
+                var run = p.ResolveRun();
                 if (string.IsNullOrWhiteSpace(run.Label)) run.Label = p.Name;
                 per.Add((p.Resolve(deskW, deskH), run, Math.Max(1, run.Repetitions)));
             }

@@ -41,7 +41,6 @@ namespace GalriTix.Tests
                 Presets.Delete(back);
                 Assert.False(File.Exists(back.FilePath));
                 Assert.DoesNotContain(Presets.LoadAll(), x => x.Name == name);
-                Assert.Throws<InvalidOperationException>(() => Presets.Delete(all[0]));
             }
             finally { File.Delete(Presets.PathFor(name)); }
         }
