@@ -1,9 +1,10 @@
 // PresentMon.exe stand-in: a plain stand-in for Intel PresentMon 2.x (console capture tool), NOT the real
 // PresentMon. It has no ETW: it reads the presents that the ZALRELIA game stand-in appends to its frame log
 // ($ZALRELIA_FRAME_DIR/<pid>.frames, default /tmp/zalrelia-standin/frames) and writes them as PresentMon 2 CSV
-// rows, flushed as they come. Options: --output_file F --process_id PID --process_name NAME --timed N
-// --terminate_after_timed --terminate_on_proc_exit --session_name NAME --stop_existing_session
-// --terminate_existing_session --qpc_time --qpc_time_ms --no_console_stats --v2_metrics.
+// rows, flushed as they come. Options: --output_file F --process_id PID --timed N --terminate_after_timed
+// --session_name NAME --stop_existing_session --terminate_existing_session --qpc_time --no_console_stats (it never
+// prints console stats); --process_name NAME, --terminate_on_proc_exit, --qpc_time_ms, --v2_metrics and
+// --no_track_input/gpu/display are accepted and ignored.
 // Sessions are files <session dir>/<name>.pid; another run ends one by name through <name>.stop.
 using System;
 using System.Collections.Generic;
@@ -27,14 +28,14 @@ static class PresentMonStandIn
     {
         public int Pid; public string Path; public long Offset; public string App = "ZALRELIA.exe";
         public int VSync; public int Mode = 1; public long PrevPresent = -1, PrevDisplay = -1;
-        public StringBuilder Partial = new StringBuilder(); public int Count, SecCount;
+        public StringBuilder Partial = new StringBuilder();
     }
 
     static int Main(string[] args)
     {
-        string output = null, sessionName = "PresentMon", processName = null;
+        string output = null, sessionName = "PresentMon";
         int pid = 0, timed = 0;
-        bool terminateAfterTimed = false, stopExisting = false, terminateExisting = false, noConsoleStats = false, exitWithProc = false;
+        bool terminateAfterTimed = false, stopExisting = false, terminateExisting = false;
         for (int i = 0; i < args.Length; i++)
         {
             string a = args[i].TrimStart('-').ToLowerInvariant();
@@ -43,15 +44,14 @@ static class PresentMonStandIn
             {
                 case "output_file": output = next(); break;
                 case "process_id": int.TryParse(next(), out pid); break;
-                case "process_name": processName = next(); break;
+                case "process_name": next(); break;
                 case "timed": int.TryParse(next(), out timed); break;
                 case "session_name": sessionName = next(); break;
                 case "terminate_after_timed": terminateAfterTimed = true; break;
-                case "terminate_on_proc_exit": exitWithProc = true; break;
                 case "stop_existing_session": stopExisting = true; break;
                 case "terminate_existing_session": terminateExisting = true; break;
-                case "no_console_stats": noConsoleStats = true; break;
-                case "qpc_time": case "qpc_time_ms": case "v2_metrics": case "no_track_input": case "no_track_gpu": case "no_track_display": break;
+                case "qpc_time": case "no_console_stats": case "terminate_on_proc_exit": case "qpc_time_ms": case "v2_metrics":
+                case "no_track_input": case "no_track_gpu": case "no_track_display": break;
                 default:
                     Console.Error.WriteLine("warning: " + args[i] + " is not supported by this PresentMon stand-in; ignored.");
                     if (i + 1 < args.Length && !args[i + 1].StartsWith("-")) i++;
@@ -97,39 +97,28 @@ static class PresentMonStandIn
             long start = Stopwatch.GetTimestamp();
             var clock = Stopwatch.StartNew();
             bool recording = true;
-            if (noConsoleStats) Console.WriteLine("Started recording.");
-            double lastStats = 0;
+            Console.WriteLine("Started recording.");
             while (true)
             {
                 if (ctrlC || File.Exists(stopFile)) break;
                 if (recording)
                 {
-                    Poll(csv, sources, frameDir, pid, processName, start);
+                    Poll(csv, sources, frameDir, pid, start);
                     csv.Flush();
-                    if (!noConsoleStats && clock.Elapsed.TotalSeconds - lastStats >= 1)
-                    {
-                        double span = clock.Elapsed.TotalSeconds - lastStats; lastStats = clock.Elapsed.TotalSeconds;
-                        foreach (var src in sources.Values)
-                        {
-                            Console.WriteLine(src.App + "[" + src.Pid + "]: " + (src.SecCount / span).ToString("0.0", Inv) + " fps, " + src.Count + " presents");
-                            src.SecCount = 0;
-                        }
-                    }
                     if (timed > 0 && clock.Elapsed.TotalSeconds >= timed)
                     {
                         recording = false;
-                        if (noConsoleStats) Console.WriteLine("Stopped recording.");
+                        Console.WriteLine("Stopped recording.");
                         if (terminateAfterTimed) break;
                     }
-                    if (exitWithProc && pid > 0 && !Alive(pid) && sources.Count > 0) break;
                 }
                 Thread.Sleep(50);
             }
             if (recording)
             {
-                Poll(csv, sources, frameDir, pid, processName, start);
+                Poll(csv, sources, frameDir, pid, start);
                 csv.Flush();
-                if (noConsoleStats) Console.WriteLine("Stopped recording.");
+                Console.WriteLine("Stopped recording.");
             }
         }
         if (SessionOwner(pidFile) == self) File.Delete(pidFile);
@@ -158,7 +147,7 @@ static class PresentMonStandIn
         for (int i = 0; i < 200 && Alive(owner); i++) Thread.Sleep(50);
     }
 
-    static void Poll(StreamWriter csv, Dictionary<string, Source> sources, string frameDir, int pid, string processName, long start)
+    static void Poll(StreamWriter csv, Dictionary<string, Source> sources, string frameDir, int pid, long start)
     {
         string[] files;
         try { files = pid > 0 ? new[] { Path.Combine(frameDir, pid.ToString(Inv) + ".frames") } : Directory.GetFiles(frameDir, "*.frames"); }
@@ -173,11 +162,11 @@ static class PresentMonStandIn
                 src = new Source { Pid = p, Path = f };
                 sources[f] = src;
             }
-            Read(csv, src, start, processName);
+            Read(csv, src, start);
         }
     }
 
-    static void Read(StreamWriter csv, Source src, long start, string processName)
+    static void Read(StreamWriter csv, Source src, long start)
     {
         try
         {
@@ -218,7 +207,6 @@ static class PresentMonStandIn
             src.PrevPresent = presentStart; src.PrevDisplay = display;
             // Presents from before the session started are not reported; the first present seen has no interval.
             if (presentStart < start || prevPresent < 0) continue;
-            if (processName != null && !string.Equals(processName, src.App, StringComparison.OrdinalIgnoreCase)) continue;
             double inPresent = Ms(presentEnd - presentStart);
             var row = new string[] {
                 src.App, src.Pid.ToString(Inv), "0x" + (0x1F0A3B20000L + src.Pid * 0x1000L).ToString("X16"), "DXGI",
@@ -230,7 +218,6 @@ static class PresentMonStandIn
                 F(Ms(presentStart - cpuStart)), F(inPresent), F(cpu * 0.6), F(gpu), F(gpu), F(0),
                 "NA", "NA", "NA", "NA" };
             csv.WriteLine(string.Join(",", row));
-            src.Count++; src.SecCount++;
         }
     }
 

@@ -71,18 +71,12 @@ function writeRecording(r, stop) {
   return file;
 }
 
-// Each handler returns responseData (or undefined) or throws { code, comment } as OBS fails a request.
+// Each handler returns responseData (only the fields ObsClient reads) or undefined, or throws { code, comment }
+// as OBS fails a request.
 const fail = (code, comment) => { throw { code, comment }; };
 const handlers = {
-  GetVersion: () => ({
-    obsVersion: OBS_VERSION, obsWebSocketVersion: WS_VERSION, rpcVersion: 1,
-    availableRequests: Object.keys(handlers), supportedImageFormats: [],
-    platform: 'linux', platformDescription: 'GalriTix OBS stand-in',
-  }),
-  GetRecordStatus: () => {
-    const ms = rec ? Date.now() - rec.start : 0;
-    return { outputActive: !!rec, outputPaused: false, outputTimecode: timecode(ms), outputDuration: ms, outputBytes: 0 };
-  },
+  GetVersion: () => ({ obsVersion: OBS_VERSION }),
+  GetRecordStatus: () => ({ outputActive: !!rec }),
   StartRecord: () => {
     if (rec) fail(500, 'Recording is already active.'); // OutputRunning
     rec = { start: new Date(), chapters: [] };
@@ -142,14 +136,13 @@ wss.on('connection', (ws, req) => {
       if (d.rpcVersion !== 1) return close(4010, 'Your requested RPC version is not supported by this server.'); // UnsupportedRpcVersion
       identified = true;
       log(peer + ' identified');
-      return send(2, { negotiatedRpcVersion: 1 });
+      return send(2, {});
     }
     if (!identified) return close(4007, 'You must identify before sending other messages.'); // NotIdentified
-    if (msg.op === 3) return send(2, { negotiatedRpcVersion: 1 }); // Reidentify
     if (msg.op !== 6) return close(4006, 'Unknown OpCode: ' + msg.op); // UnknownOpCode
 
     const type = d.requestType;
-    const res = { requestType: type, requestId: d.requestId };
+    const res = { requestId: d.requestId };
     try {
       if (typeof type !== 'string' || type === '') fail(203, 'Your request is missing a `requestType`'); // MissingRequestType
       const h = Object.prototype.hasOwnProperty.call(handlers, type) ? handlers[type] : null;

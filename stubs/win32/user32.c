@@ -4,12 +4,12 @@
  * Only the entry points the program imports, with Windows x64 signatures and struct layouts,
  * each doing its work on the X display:
  *   RegisterHotKey/UnregisterHotKey   passive key grabs on the root window -> WM_HOTKEY
- *   SendMessage(W)                    the message posted to the window
- *   SendInput                         keys, mouse moves, buttons and wheel through XTest
+ *   SendMessage                       the message posted to the window
+ *   SendInput                         keys by virtual key, relative mouse moves, buttons and wheel through XTest
  *   GetForegroundWindow, SetForegroundWindow, GetWindowThreadProcessId
  *   RegisterRawInputDevices, GetRawInputData   XInput2 raw events -> WM_INPUT + RAWINPUT
- *   MapVirtualKeyW                    virtual key <-> scan code
- *   EnumDisplaySettings(A)            the X screen size
+ *   MapVirtualKeyW                    virtual key -> scan code
+ *   EnumDisplaySettings               the X screen size
  * A message reaches a Mono control as an X ClientMessage of type _SWF_PostMessageAtom
  * (format 32, data.l = {hwnd, msg, wParam, lParam}) sent to the control's window
  * (HWND == the X window id of the control); Mono's X11 driver posts it to the control.
@@ -193,13 +193,6 @@ static KeySym vk_to_keysym(unsigned vk, int ext)
     return NoSymbol;
 }
 
-static KeySym scan_to_keysym(unsigned scan, int ext)
-{
-    for (size_t i = 0; i < NKEYS; i++)
-        if (keys[i].scan == scan && (keys[i].ext == 1) == (ext != 0) && keys[i].ext != 2) return keys[i].ks;
-    return NoSymbol;
-}
-
 static int keysym_row(KeySym ks)
 {
     for (size_t i = 0; i < NKEYS; i++) if (keys[i].ks == ks) return (int)i;
@@ -225,7 +218,6 @@ static const unsigned lock_variants[] = {0, LockMask, Mod2Mask, LockMask | Mod2M
 #define RIM_TYPEKEYBOARD 1
 #define RIDEV_REMOVE 0x1
 #define RID_INPUT 0x10000003
-#define RID_HEADER 0x10000005
 
 typedef struct { USHORT usUsagePage, usUsage; DWORD dwFlags; HWND hwndTarget; } RAWINPUTDEVICE;
 typedef struct { DWORD dwType, dwSize; HANDLE hDevice; WPARAM wParam; } RAWINPUTHEADER;
@@ -248,9 +240,6 @@ static int raw_mouse_on, raw_kbd_on;
 static struct { uint32_t handle; RAWINPUT ri; } ring[RING];
 static uint32_t ring_seq;
 static pthread_mutex_t rmu = PTHREAD_MUTEX_INITIALIZER;
-
-/* the last absolute move SendInput made: XTest reports it as raw values equal to the position */
-static struct { int valid, x, y; LONG nx, ny; } pending_abs;
 
 /* per source device: relative or absolute valuators, last absolute values, fractions not yet sent */
 static struct { int known, absolute; double last[2]; int have_last; double frac[2]; } devs[256];
@@ -315,10 +304,10 @@ static void raw_button(XIRawEvent *re, int up)
     RAWINPUT ri;
     raw_mouse_init(&ri, re);
     int b = re->detail;
-    if (b >= 4 && b <= 7) {
+    if (b == 4 || b == 5) {
         if (up) return;                                             /* a wheel notch is one press */
-        ri.data.mouse.u.s.usButtonFlags = b <= 5 ? 0x400 : 0x800;   /* RI_MOUSE_WHEEL / RI_MOUSE_HWHEEL */
-        ri.data.mouse.u.s.usButtonData = (USHORT)(b == 4 || b == 7 ? 120 : -120);
+        ri.data.mouse.u.s.usButtonFlags = 0x400;                    /* RI_MOUSE_WHEEL */
+        ri.data.mouse.u.s.usButtonData = (USHORT)(b == 4 ? 120 : -120);
     } else if (b >= 1 && b <= 9 && down_flag[b]) {
         ri.data.mouse.u.s.usButtonFlags = up ? down_flag[b] << 1 : down_flag[b];
     } else return;
@@ -363,21 +352,9 @@ static void raw_motion(XIRawEvent *re)
         out[a] = (LONG)lround(t);
         devs[src].frac[a] = t - out[a];
     }
-    RAWINPUT ri;
-    raw_mouse_init(&ri, re);
-    pthread_mutex_lock(&rmu);
-    int abs_move = pending_abs.valid && has[0] && has[1] && v[0] == pending_abs.x && v[1] == pending_abs.y;
-    if (abs_move) {
-        pending_abs.valid = 0;
-        ri.data.mouse.usFlags = 1;                                  /* MOUSE_MOVE_ABSOLUTE, 0..65535 */
-        ri.data.mouse.lLastX = pending_abs.nx;
-        ri.data.mouse.lLastY = pending_abs.ny;
-        devs[src].frac[0] = devs[src].frac[1] = 0;
-    }
-    pthread_mutex_unlock(&rmu);
-    if (abs_move) { store_and_post(raw_mouse_target, &ri); return; }
     if (!out[0] && !out[1]) return;
-    ri.data.mouse.usFlags = 0;                                      /* MOUSE_MOVE_RELATIVE */
+    RAWINPUT ri;
+    raw_mouse_init(&ri, re);                                        /* usFlags 0: MOUSE_MOVE_RELATIVE */
     ri.data.mouse.lLastX = out[0];
     ri.data.mouse.lLastY = out[1];
     store_and_post(raw_mouse_target, &ri);
@@ -504,7 +481,7 @@ EXPORT WINBOOL UnregisterHotKey(HWND hwnd, int id)
 
 /* ---------------------------------------------------------------- exports: messages */
 
-EXPORT LRESULT SendMessageW(HWND hwnd, UINT msg, WPARAM w, LPARAM l)
+EXPORT LRESULT SendMessage(HWND hwnd, UINT msg, WPARAM w, LPARAM l)
 {
     Display *d = cd_lock();
     if (!d) return 0;
@@ -513,7 +490,6 @@ EXPORT LRESULT SendMessageW(HWND hwnd, UINT msg, WPARAM w, LPARAM l)
     cd_unlock();
     return 0;
 }
-EXPORT LRESULT SendMessage(HWND hwnd, UINT msg, WPARAM w, LPARAM l) { return SendMessageW(hwnd, msg, w, l); }
 
 /* ---------------------------------------------------------------- exports: SendInput */
 
@@ -529,16 +505,7 @@ static void click(Display *d, unsigned button, int down) { XTestFakeButtonEvent(
 static int send_mouse(Display *d, const MOUSEINPUT *m)
 {
     DWORD f = m->dwFlags;
-    if (f & 0x0001) {                                                  /* MOUSEEVENTF_MOVE */
-        if (f & 0x8000) {                                              /* ABSOLUTE: 0..65535 over the screen */
-            int sw = DisplayWidth(d, DefaultScreen(d)), sh = DisplayHeight(d, DefaultScreen(d));
-            int x = (int)((int64_t)m->dx * sw / 65536), y = (int)((int64_t)m->dy * sh / 65536);
-            pthread_mutex_lock(&rmu);
-            pending_abs.valid = 1; pending_abs.x = x; pending_abs.y = y; pending_abs.nx = m->dx; pending_abs.ny = m->dy;
-            pthread_mutex_unlock(&rmu);
-            XTestFakeMotionEvent(d, -1, x, y, CurrentTime);
-        } else XTestFakeRelativeMotionEvent(d, m->dx, m->dy, CurrentTime);
-    }
+    if (f & 0x0001) XTestFakeRelativeMotionEvent(d, m->dx, m->dy, CurrentTime);   /* MOUSEEVENTF_MOVE */
     if (f & 0x0002) click(d, 1, 1);
     if (f & 0x0004) click(d, 1, 0);
     if (f & 0x0008) click(d, 3, 1);
@@ -550,11 +517,11 @@ static int send_mouse(Display *d, const MOUSEINPUT *m)
         if (f & 0x0080) click(d, b, 1);
         if (f & 0x0100) click(d, b, 0);
     }
-    if (f & 0x1800) {                                                  /* WHEEL / HWHEEL: one notch per 120 */
+    if (f & 0x0800) {                                                  /* WHEEL: one notch per 120 */
         int delta = (int32_t)m->mouseData;
         int n = abs(delta) / 120;
         if (!n && delta) n = 1;
-        unsigned b = (f & 0x0800) ? (delta > 0 ? 4 : 5) : (delta > 0 ? 7 : 6);
+        unsigned b = delta > 0 ? 4 : 5;
         for (int i = 0; i < n; i++) { click(d, b, 1); click(d, b, 0); }
     }
     return 1;
@@ -563,11 +530,8 @@ static int send_mouse(Display *d, const MOUSEINPUT *m)
 static int send_key(Display *d, const KEYBDINPUT *k)
 {
     DWORD f = k->dwFlags;
-    int ext = f & 0x1, up = (f & 0x2) != 0;
-    KeySym ks;
-    if (f & 0x4) ks = k->wScan < 0x100 ? k->wScan : 0x01000000 | k->wScan;   /* KEYEVENTF_UNICODE */
-    else if (f & 0x8) ks = scan_to_keysym(k->wScan & 0xFF, ext || (k->wScan >> 8) == 0xE0);   /* KEYEVENTF_SCANCODE */
-    else ks = vk_to_keysym(k->wVk, ext);
+    int ext = f & 0x1, up = (f & 0x2) != 0;                            /* EXTENDEDKEY, KEYUP */
+    KeySym ks = vk_to_keysym(k->wVk, ext);
     KeyCode kc = ks == NoSymbol ? 0 : XKeysymToKeycode(d, ks);
     if (!kc) return 0;
     XTestFakeKeyEvent(d, kc, !up, CurrentTime);
@@ -589,13 +553,11 @@ EXPORT UINT SendInput(UINT n, const INPUT *in, int cb)
     return sent;
 }
 
-/* MAPVK_VK_TO_VSC (0) and MAPVK_VSC_TO_VK (1); 0 when there is no translation */
+/* MAPVK_VK_TO_VSC (0) only; 0 when there is no translation */
 EXPORT UINT MapVirtualKeyW(UINT code, UINT type)
 {
-    for (size_t i = 0; i < NKEYS; i++) {
-        if (type == 0 && keys[i].vk == code) return keys[i].scan;
-        if (type == 1 && keys[i].scan == code && keys[i].ext == 0) return keys[i].vk;
-    }
+    if (type == 0)
+        for (size_t i = 0; i < NKEYS; i++) if (keys[i].vk == code) return keys[i].scan;
     return 0;
 }
 
@@ -782,7 +744,7 @@ EXPORT WINBOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devs_in, UINT n, UI
 
 EXPORT UINT GetRawInputData(uintptr_t handle, UINT cmd, void *data, UINT *size, UINT header_size)
 {
-    if (!size || header_size != sizeof(RAWINPUTHEADER) || (cmd != RID_INPUT && cmd != RID_HEADER)) return (UINT)-1;
+    if (!size || header_size != sizeof(RAWINPUTHEADER) || cmd != RID_INPUT) return (UINT)-1;
     RAWINPUT ri;
     pthread_mutex_lock(&rmu);
     uint32_t h = (uint32_t)handle;
@@ -790,7 +752,7 @@ EXPORT UINT GetRawInputData(uintptr_t handle, UINT cmd, void *data, UINT *size, 
     if (found) ri = ring[h % RING].ri;
     pthread_mutex_unlock(&rmu);
     if (!found) return (UINT)-1;
-    UINT need = cmd == RID_HEADER ? sizeof(RAWINPUTHEADER) : ri.header.dwSize;
+    UINT need = ri.header.dwSize;
     if (!data) { *size = need; return 0; }
     if (*size < need) { *size = need; return (UINT)-1; }
     memcpy(data, &ri, need);
@@ -813,7 +775,7 @@ typedef struct {
 } DEVMODEA;
 _Static_assert(sizeof(DEVMODEA) == 156, "DEVMODEA");
 
-EXPORT WINBOOL EnumDisplaySettingsA(const char *device, DWORD mode, DEVMODEA *dm)
+EXPORT WINBOOL EnumDisplaySettings(const char *device, DWORD mode, DEVMODEA *dm)
 {
     (void)device;
     if (!dm || mode != (DWORD)-1) return 0;                            /* only ENUM_CURRENT_SETTINGS */
@@ -828,4 +790,3 @@ EXPORT WINBOOL EnumDisplaySettingsA(const char *device, DWORD mode, DEVMODEA *dm
     cd_unlock();
     return 1;
 }
-EXPORT WINBOOL EnumDisplaySettings(const char *device, DWORD mode, DEVMODEA *dm) { return EnumDisplaySettingsA(device, mode, dm); }
