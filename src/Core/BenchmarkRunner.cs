@@ -213,6 +213,8 @@ namespace GalriTix.Core
                                 FinishInstance(cfg, attempted, expectedInstance, graceful);
                                 _game = null;
                             }
+                            // An instance that closed or crashed by itself is verified before the next one's settings are written.
+                            else FinishInstance(cfg, attempted, expectedInstance, gracefulExit:true);
                             if (!WaitNoGame(90)) throw new Exception("The game did not exit.");
 
                             Report(RunPhase.Preparing, "Applying settings", job.Config.Describe());
@@ -426,7 +428,7 @@ namespace GalriTix.Core
                 else ok = false;
             }
             // Only once everything is back; otherwise the backup must survive for next time.
-            if (ok || !cfg.RestoreSettingsAfterSession) Backups.ClearPending();
+            if (ok) Backups.ClearPending();
         }
 
         /// <summary>
@@ -863,8 +865,8 @@ namespace GalriTix.Core
                         GameWindow());
                 Beep(cfg, (660, 150));
                 // Polls every 250 ms so a game that closes while waiting fails the run instead of
-                // hanging.
-                while (!_startSignal.Wait(250))
+                // hanging; an abort whose signal the Reset above cleared still ends the wait.
+                while (!_abort && !_startSignal.Wait(250))
                 {
                     if (!GameAlive()) throw new Exception("The game closed before the run started.");
                 }

@@ -457,7 +457,7 @@ namespace GalriTix.Core
             // all_runs_pending_old_layout.csv.
             var allPending = PendingFiles();
             var current = new List<string>();
-            foreach (var f in allPending)
+            foreach (var f in allPending.ToList())
                 try
                 {
                     foreach (var l in File.ReadAllLines(f).Where(l => l.Length > 0))
@@ -468,7 +468,8 @@ namespace GalriTix.Core
                         else File.AppendAllText(PendingOldLayout, l + "\r\n", new UTF8Encoding(false));
                     }
                 }
-                catch { }
+                // A file not read to its end is kept (not deleted below), so its remaining rows wait for the next write.
+                catch { allPending.Remove(f); }
             // The new row goes last so that, in the de-duplication below, it replaces any pending
             // row for the same folder.
             current.Add(row);

@@ -247,7 +247,8 @@ public static class Nvml
         {
             if (nvmlInit() != 0) return false;
             uint count;
-            if (nvmlDeviceGetCount(out count) != 0 || count == 0) return false;
+            // A false return releases the init taken above, since the caller shuts NVML down only after true.
+            if (nvmlDeviceGetCount(out count) != 0 || count == 0) { nvmlShutdown(); return false; }
             ulong best = 0;
             _dev = IntPtr.Zero;
             for (uint i = 0; i < count; i++)
@@ -261,6 +262,7 @@ public static class Nvml
                 }
             }
             _ok = _dev != IntPtr.Zero;
+            if (!_ok) nvmlShutdown();
             return _ok;
         }
         catch {return false;}

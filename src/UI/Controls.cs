@@ -315,13 +315,15 @@ namespace GalriTix.UI {
                 int x = Padding.Left, w = Math.Max(Theme.S(60), Width - Padding.Left - Padding.Right), y = Top0;
                 // For example, w = 400 and LabelPct = 46 give a 184 px label column and a 216 px
                 // value column.
-                int half = w * LabelPct / 100;
+                int half = w * LabelPct / 100, after = 0;
                 foreach (var r in _rows) {
                     if (r.Hidden) continue;
                     // Rows whose control and label were both hidden directly are skipped too; wide
-                    // rows have no label, so only Hidden skips them.
-                    if (r.Ctrl != null && !r.Ctrl.Visible && r.Label != null && !r.Label.Visible) continue;
+                    // rows have no label, so only Hidden skips them. While the card itself is hidden
+                    // (form not shown, page not selected) every child reads as hidden, so then none is.
+                    if (Visible && r.Ctrl != null && !r.Ctrl.Visible && r.Label != null && !r.Label.Visible) continue;
                     // A gap row has no control and adds only its height, with no RowGap after it.
+                    after = r.Ctrl == null ? 0 : RowGap;
                     if (r.Ctrl == null) { y += r.Height; continue; }
                     if (r.Wide) { r.Ctrl.SetBounds(x, y, w, r.Height); y += r.Height + RowGap; continue; }
                     int cw = w - half;
@@ -340,9 +342,9 @@ namespace GalriTix.UI {
                     y += RowGap;
                 }
                 if (AutoHeight) {
-                    // The gap after the last visible row is taken back so the bottom padding is
-                    // exact.
-                    int h = y - RowGap + Padding.Bottom;
+                    // The gap after the last visible row (none after a gap row or with no rows) is
+                    // taken back so the bottom padding is exact.
+                    int h = y - after + Padding.Bottom;
                     if (Height != h) Height = h;
                 }
             } finally { _laying = false; }

@@ -651,6 +651,8 @@ namespace GalriTix.UI
                 ResultStore.ExportCsv(rows, dlg.FileName);
                 F.SetStatus(Theme.Good, "Exported " + rows.Count + " run(s)", dlg.FileName);
             }
+            // A file open in a spreadsheet can't be written: say so instead of failing the click.
+            catch (Exception ex) { F.SetStatus(Theme.Bad, "Export failed", ex.Message); }
             finally { dlg.Dispose(); }
         }
 

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using GalriTix.Core;
+using GalriTix.UI;
 using Xunit;
 
 namespace GalriTix.Tests
@@ -71,6 +74,32 @@ namespace GalriTix.Tests
             Assert.Equal(string.Join(",", ResultStore.CsvHeader), lines[0]);
             Assert.Equal(runs.Select(r => r.Folder), lines.Skip(1).Select(l => ResultStore.SplitCsv(l).Last()));
         }
+
+        [Fact]
+        public void ExportAllToAFileThatCantBeWrittenSaysSoInTheStatus()
+        {
+            using var f = new MainForm();
+            f.Show();
+            f.ShowPage(2);
+            // The save dialog is answered as a user would: a name in a folder nothing may write to, then Save.
+            using var answer = new Timer { Interval = 200 };
+            answer.Tick += (s, e) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != f && x.Visible);
+                if (dlg == null) return;
+                answer.Stop();
+                dlg.ActiveControl.Text = "/proc/" + _pc + ".csv";
+                All(dlg).OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+            };
+            answer.Start();
+            // A click on the page's button, as the mouse gives it.
+            var export = All(f.Results).OfType<FlatButton>().Single(b => b.Text == "Export all runs");
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(export, new object[] { EventArgs.Empty });
+            Assert.Contains(All(f).OfType<Label>(), l => l.Text == "Export failed");
+            f.Close();
+        }
+
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
 
         [Fact]
         public void SheetSummaryPoolsThePassesOfAConfigurationIntoOneRow()

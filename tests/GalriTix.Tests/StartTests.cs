@@ -34,6 +34,16 @@ namespace GalriTix.Tests
         }
 
         [Fact]
+        public void CardRowsAreLaidOutBeforeTheWindowShows()
+        {
+            // The pages fill their cards while the window is built, before it is shown.
+            using var f = new MainForm();
+            var card = f.Bench.Inner.Controls.OfType<Card>().Single(c => c.Title == "Display");
+            // Its height, set by the page's layout while hidden, still takes in all four rows.
+            Assert.True(card.Height > card.Controls.Cast<Control>().Max(c => c.Bottom));
+        }
+
+        [Fact]
         public void SavedRunSavesAsAnImageWithItsBody()
         {
             var frames = Enumerable.Range(0, 600).Select(i => i % 50 == 0 ? 33.3 : 16.7).ToList();
