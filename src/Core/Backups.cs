@@ -11,7 +11,7 @@ namespace GalriTix.Core
         public static string BackupIni(string ini, string tag)
         {
             if (!File.Exists(ini)) return null;
-            string keep = Path.Combine(AppPaths.Backups, "GameUserSettings_ORIGINAL.ini");
+            string keep = OriginalIni;
             // The ORIGINAL copy is written only when it is absent, so it keeps the first settings
             // ever seen and later sessions never overwrite it.
             if (!File.Exists(keep)) File.Copy(ini, keep);

@@ -292,15 +292,15 @@ namespace GalriTix.Core
                             Settings = job.Config,
                             SettingsSummary = job.Config.Describe(),
                             System = sys,
-                            ToolVersion = "1.4.1",
+                            ToolVersion = AppInfo.Version,
                         };
                         completed.Add(r);
                         try { RunCompleted?.Invoke(r); } catch { }
                         Beep(cfg, (300, 500));
                         if (_game != null && !SafeHasExited(_game))
                         {
-                            bool g = CloseGame(_game, CloseMode.Graceful);
-                            FinishInstance(cfg, attempted, expectedInstance, g);
+                            bool graceful = CloseGame(_game, CloseMode.Graceful);
+                            FinishInstance(cfg, attempted, expectedInstance, graceful);
                             _game = null;
                             // Clearing the signature forces the next job to relaunch.
                             lastLaunchedSig = null;
@@ -362,19 +362,19 @@ namespace GalriTix.Core
                     {
                         // Don't kill the user's game (or restore while it's running). Watch for it to quit, then restore & count.
                         var rest = new List<RunResult>(attempted);
-                        var exp = expectedInstance; var g = _game; var ib = iniBackup; var sb = saveBackup;
+                        var exp = expectedInstance; var leftGame = _game; var iniToRestore = iniBackup; var savesToRestore = saveBackup;
                         var allRows = new List<RunResult>(completed);
                         _waiter = new Thread(() =>
                         {
                             // Waits up to 12 hours for this process, then up to 120 s more in case
                             // another game process is still up.
-                            try { for (var w = Stopwatch.StartNew(); !SafeHasExited(g) && w.Elapsed.TotalHours < 12;) Thread.Sleep(500); } catch { }
+                            try { for (var w = Stopwatch.StartNew(); !SafeHasExited(leftGame) && w.Elapsed.TotalHours < 12;) Thread.Sleep(500); } catch { }
                             WaitNoGame(120);
                             // Verify before restoring: restoring overwrites the ini that
                             // verification reads.
                             FinishInstance(cfg, rest, exp, gracefulExit:true, leftRunning:true);   // verify first (files must be final), then restore
                             try { CheckTrends(allRows); } catch (Exception ex) { Log.Warn("Pass trend check: " + ex.Message); }
-                            Restore(cfg, ib, sb);
+                            Restore(cfg, iniToRestore, savesToRestore);
                             SheetSummary.RequestRegenerate();
                         })
                         { IsBackground = true, Name = "RestoreWaiter" };
@@ -539,15 +539,15 @@ namespace GalriTix.Core
             string verdict, bool leftRunning = false)
         {
             // Clamps the level into 0..2 before indexing the ray-tracing names.
-            static string Rt(int w) => ZalreliaSettings.RayTracing[Math.Max(0, Math.Min(2, w))];
+            static string Rt(int level) => ZalreliaSettings.RayTracing[Math.Max(0, Math.Min(2, level))];
 
             if (r.Settings == null) return verdict;
-            var r_new = r.Settings.Clone();                // the settings identity of what the game actually runs
+            var ranConfig = r.Settings.Clone();                // the settings identity of what the game actually runs
             bool menuChanged = false;
             int newDivergences = 0;
             var extra = new List<string>();
             // Native-only upscaler choices are judged with TSR's level numbering.
-            string upscaler = ZalreliaSettings.NativeOnly(r_new.Upscaler) ? "TSR" : r_new.Upscaler ?? "";
+            string upscaler = ZalreliaSettings.NativeOnly(ranConfig.Upscaler) ? "TSR" : ranConfig.Upscaler ?? "";
 
             // ---- The menu holds ray tracing and the Super Resolution level. ----
             if (kept.TryGetValue("gq.Ind.RayTracingQualityLevel", out var rtv))
@@ -567,7 +567,7 @@ namespace GalriTix.Core
                     {
                         notes.Add("(menu) ray tracing: ZALRELIA Bench set " + Rt(r.Settings.RayTracing) + ", the game ran " +
                                   Rt(rtLevel) + " (its own menu setting)");
-                        r_new.RayTracing = rtLevel;
+                        ranConfig.RayTracing = rtLevel;
                         menuChanged = true;
                     }
                 }
@@ -580,7 +580,7 @@ namespace GalriTix.Core
                 if (wrote == null || !string.Equals(srv, wrote.Trim(), StringComparison.Ordinal))
                 {
                     int srLevel = int.TryParse(srv, out int v) ? ZalreliaSettings.ModeFromGameLevel(upscaler, v) : -1;
-                    var picked = upscaler + " " + ZalreliaSettings.ModeLabel(upscaler, r_new.EffectiveSr());
+                    var picked = upscaler + " " + ZalreliaSettings.ModeLabel(upscaler, ranConfig.EffectiveSr());
                     // No number was written and the game's level can't be named: the picked mode
                     // stands, and this doesn't count as a divergence.
                     if (wrote == null && srLevel < 0)
@@ -612,24 +612,24 @@ namespace GalriTix.Core
 
             if (menuChanged)
             {
-                r.SettingsSummary = r_new.Describe();
-                r.SettingsTable = r_new.ToDisplayTable();
+                r.SettingsSummary = ranConfig.Describe();
+                r.SettingsTable = ranConfig.ToDisplayTable();
                 // Typed label text is never replaced: Relabel only renames what the label's own settings produced.
                 if (r.LabelConfig != null)
                 {
                     var after = r.LabelConfig.Clone();
-                    after.RayTracing = r_new.RayTracing;
-                    var before_label = r.Label;
+                    after.RayTracing = ranConfig.RayTracing;
+                    var labelBefore = r.Label;
                     r.Label = BenchConfig.Relabel(r.Label, r.LabelConfig.Describe(), after.Describe());
-                    if (r.Label == before_label && !string.IsNullOrEmpty(before_label))
+                    if (r.Label == labelBefore && !string.IsNullOrEmpty(labelBefore))
                         notes.Add("Your label was kept as you typed it; the settings line shows what the game ran.");
                     r.LabelConfig = after;
                 }
-                r.Settings = r_new;   // the run's record now holds what the game actually ran
+                r.Settings = ranConfig;   // the run's record now holds what the game actually ran
             }
 
             // A divergence for this run's OWN record is added to the count the instance verdict already carried.
-            var changed = System.Text.RegularExpressions.Regex.Match(verdict ?? "", @"^Game changed (\d+) setting");
+            var changed = Regex.Match(verdict ?? "", @"^Game changed (\d+) setting");
             if (changed.Success)
                 return "Game changed " + (int.Parse(changed.Groups[1].Value) + newDivergences) + " setting(s)";
             // "Not checked", "Unconfirmed" and "Not verified" verdicts are returned unchanged;
@@ -906,7 +906,7 @@ namespace GalriTix.Core
                 GameBuild = _gameBuild ?? "",
                 LabelConfig = job.Config.Clone(),
                 Warmup = warmup,
-                ToolVersion = "1.4.1",
+                ToolVersion = AppInfo.Version,
                 AfterWarmup = !warmup && job.Options.WarmupPass && job.Options.Trigger == StartTrigger.Hotkey,
             };
             if (warmup) result.SettingsVerification = "Warm-up pass (not counted)";
@@ -1133,9 +1133,9 @@ namespace GalriTix.Core
                         result.CaptureWarnings.Add(string.Format("No frames for the last {0:0.00} s of the window", tailGap / 1000));
                     foreach (var w in pm.Warnings())
                         result.CaptureWarnings.Add("PresentMon: " + w);
-                    if (result.Stats.Tail1Frames < 20)
+                    if (result.Stats.Tail1Frames < FrameStats.ReliableTail)
                         result.CaptureWarnings.Add(string.Format("Only {0} frames — the 1% low rests on {1} frame(s) (≥ {2} needs {3} frames); use a longer capture",
-                            result.Stats.Frames, result.Stats.Tail1Frames, 20, FrameStats.FramesNeeded(0.01).ToString("N0", Fmt.Inv)));
+                            result.Stats.Frames, result.Stats.Tail1Frames, FrameStats.ReliableTail, FrameStats.FramesNeeded(0.01).ToString("N0", Fmt.Inv)));
 
                     if (result.Stats.FrameGenDetected)
                     {

@@ -18,7 +18,7 @@ namespace GalriTix.Core
 
         public class Index
         {
-            public string Tool { get; set; } = "ZALRELIA Bench 1.4.1";
+            public string Tool { get; set; } = "ZALRELIA Bench " + AppInfo.Version;
             public string Exported { get; set; } = "";
             public string Device { get; set; } = "";
             public SystemInfo System { get; set; }

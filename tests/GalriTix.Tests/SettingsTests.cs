@@ -67,7 +67,7 @@ namespace GalriTix.Tests
         static RunResult Run(BenchConfig cfg, string typedLabel = "") => new RunResult
         {
             Label = typedLabel.Length > 0 ? typedLabel : cfg.Describe(),
-            Settings = cfg.Clone(), LabelConfig = cfg.Clone(), SettingsSummary = cfg.Describe(), ToolVersion = "1.4.1",
+            Settings = cfg.Clone(), LabelConfig = cfg.Clone(), SettingsSummary = cfg.Describe(), ToolVersion = AppInfo.Version,
         };
 
         [Fact]
