@@ -209,7 +209,7 @@ namespace GalriTix.Core {
         /// Unconfirmed".
         /// </summary>
         public static string VerificationSummary(IList<RunResult> runs) {
-            string H(string v) {
+            string Bucket(string v) {
                 v = v ?? "";
                 if (v.StartsWith("Verified")) return "Verified";
                 if (v.StartsWith("Game changed")) return "Game changed";
@@ -219,7 +219,7 @@ namespace GalriTix.Core {
                 // checked".
                 return v.Length == 0 ? "Not checked" : v;
             }
-            var counts = runs.Select(r => H(r.SettingsVerification))
+            var counts = runs.Select(r => Bucket(r.SettingsVerification))
                 .GroupBy(c => c).OrderByDescending(g => g.Key == "Verified").ThenByDescending(g => g.Count())
                 .ToList();
             if (counts.Count == 1) {
@@ -259,7 +259,7 @@ namespace GalriTix.Core {
             // Settings missing from the table export as empty cells.
             string T(string k) { string v; return t.TryGetValue(k, out v) ? v : ""; }
             var s = Lows;
-            string Hr(double v, string f = "0.0") {
+            string Num(double v, string f = "0.0") {
                 return (double.IsNaN(v) || double.IsInfinity(v)) ? "" : v.ToString(f, Fmt.Inv);
             }
 
@@ -271,30 +271,29 @@ namespace GalriTix.Core {
 
             // Presented fps is left blank unless frame generation was detected. First and last run
             // times read Runs in order, earliest first.
-            string[] out1 = new string[] {
+            return new string[] {
                 Id, r.DisplayName, string.IsNullOrEmpty(sys.Model) ? sys.Machine : sys.Model,
                 sys.Gpu, sys.GpuDriver, sys.Cpu, sys.PowerSource + (string.IsNullOrEmpty(sys.PowerMode) ? "" : " / " + sys.PowerMode),
                 c.PresetName, T("Ray Tracing"), c.Upscaler, T("Super Resolution Mode"), c.FrameGen, c.Reflex,
                 T("Resolution"), T("Window Mode"), T("V-Sync"), T("Frame Rate Limit"),
-                r.Route, r.GameBuild ?? "", r.Stats?.MetricBasis ?? "", Passes.ToString(), FramesTotal.ToString(), Hr(DurationTotalSec),
-                Hr(AvgFps), Hr(AvgFpsMin), Hr(AvgFpsMax), Hr(AvgFpsSpreadPct),
-                Hr(s.P1Fps), Hr(s.P02Fps), Hr(s.P01Fps), Hr(s.Low1AvgFps), Hr(s.Low02AvgFps), Hr(s.Low01AvgFps),
+                r.Route, r.GameBuild ?? "", r.Stats?.MetricBasis ?? "", Passes.ToString(), FramesTotal.ToString(), Num(DurationTotalSec),
+                Num(AvgFps), Num(AvgFpsMin), Num(AvgFpsMax), Num(AvgFpsSpreadPct),
+                Num(s.P1Fps), Num(s.P02Fps), Num(s.P01Fps), Num(s.Low1AvgFps), Num(s.Low02AvgFps), Num(s.Low01AvgFps),
                 s.Tail1Frames.ToString(), s.Tail02Frames.ToString(), s.Tail01Frames.ToString(),
                 FrameStats.Reliability(s.Tail1Frames), FrameStats.Reliability(s.Tail02Frames),
-                FrameStats.Reliability(s.Tail01Frames), Hr(P1SpreadPct),
-                LowsPooled ? "pooled frames of " + Passes + (Passes == 1 ? " pass" : " passes") : "mean of passes (frame data missing; tails = weakest pass)", Hr(s.AvgFrameTimeMs, "0.00"), Hr(s.P99FrameTimeMs, "0.00"),
-                SpikesTotal.ToString(), Hr(SpikesPerMin, "0.00"), HitchesTotal.ToString(), Hr(HitchesPerMin, "0.00"),
-                FrameGenDetected ? "yes" : "no", FrameGenDetected ? Hr(PresentedAvgFps) : "", Hr(GpuBusyPct),
-                Bottleneck, Hr(PcLatencyMs), Hr(GpuPowerW), Hr(FpsPerGpuW, "0.00"),
-                Hr(BatteryW), Hr(FpsPerSystemW, "0.00"), Hr(GpuTempMaxC, "0"), Hr(GpuClockMHz, "0"),
-                Hr(VramMaxMB, "0"), Hr(CpuUtil), Verification, WarningCount.ToString(), warnBlob,
+                FrameStats.Reliability(s.Tail01Frames), Num(P1SpreadPct),
+                LowsPooled ? "pooled frames of " + Passes + (Passes == 1 ? " pass" : " passes") : "mean of passes (frame data missing; tails = weakest pass)", Num(s.AvgFrameTimeMs, "0.00"), Num(s.P99FrameTimeMs, "0.00"),
+                SpikesTotal.ToString(), Num(SpikesPerMin, "0.00"), HitchesTotal.ToString(), Num(HitchesPerMin, "0.00"),
+                FrameGenDetected ? "yes" : "no", FrameGenDetected ? Num(PresentedAvgFps) : "", Num(GpuBusyPct),
+                Bottleneck, Num(PcLatencyMs), Num(GpuPowerW), Num(FpsPerGpuW, "0.00"),
+                Num(BatteryW), Num(FpsPerSystemW, "0.00"), Num(GpuTempMaxC, "0"), Num(GpuClockMHz, "0"),
+                Num(VramMaxMB, "0"), Num(CpuUtil), Verification, WarningCount.ToString(), warnBlob,
                 r.LiveOverlayDuringCapture ? "on" : "off", RunGrouping.ObsActive(r) ? "yes" : "no",
                 Runs.First().Started.ToString("yyyy-MM-dd HH:mm", Fmt.Inv),
                 Runs.Last().Started.ToString("yyyy-MM-dd HH:mm", Fmt.Inv),
                 string.Join(" | ", Runs.Select(x => System.IO.Path.GetFileName((x.Folder ?? "").TrimEnd('\\','/')))),
-                Hr(RenderedFps), RenderedSource, Trend
+                Num(RenderedFps), RenderedSource, Trend
             };
-            return out1;
         }
 
         public static string ToCsv(IEnumerable<ConfigSummary> groups) {

@@ -91,7 +91,7 @@ public class FrameStats {
  // Whether a tail is large enough for its percentile floor: 20+ frames is OK, 5+ is rough, fewer is unreliable.
  public static string Reliability(int tailFrames) => tailFrames >= ReliableTail ? "OK" : tailFrames >= RoughTail ? "rough" : "unreliable";
  // The run length that gives a reliable tail at the given fraction.
- public static int FramesNeeded(double fraction) => (int)Math.Ceiling((double)ReliableTail / fraction - 1e-9);
+ public static int FramesNeeded(double fraction) => (int)Math.Ceiling(ReliableTail / fraction - 1e-9);
  // Average of the slowest ceil(fraction · frames) frame times (at least one).
  static double SlowestAvg(double[] sortedAsc, double fraction) {
   // With 1000 frames, 0.01 averages the slowest 10 and 0.001 the slowest 1. The floor of one keeps
@@ -244,24 +244,22 @@ public class FrameStats {
    if (sel.Presents.Count > 0 && cadence > 0)
     s.FgPairFraction = (double)sel.Presents.Count(f => f.MsBetweenPresents < 0.3 * cadence) / sel.Presents.Count;
   }
-  string types = "";
   if (sel.DisplayRows.Count > 0) {
-   types = string.Join(", ", sel.DisplayRows.Where(f => !string.IsNullOrEmpty(f.FrameType)).GroupBy(f => f.FrameType)
+   s.FrameTypes = string.Join(", ", sel.DisplayRows.Where(f => !string.IsNullOrEmpty(f.FrameType)).GroupBy(f => f.FrameType)
      .Select(g => g.Key + " " + (100.0 * g.Count() / sel.DisplayRows.Count).ToString("0", Fmt.Inv) + "%"));
-   s.FrameTypes = types;
   }
 
   // How frame generation paces: pairs (neighbouring presents) vs alternation (consecutive gaps).
-  var ex = sel.Presents;
-  double[] gapsAll = ex.Select(f => f.MsBetweenPresents).ToArray();
+  var presents = sel.Presents;
+  double[] gapsAll = presents.Select(f => f.MsBetweenPresents).ToArray();
   s.FrameGenDeclared = declared;
   s.PresentAlternation = Alternation(gapsAll);
-  s.GpuBusyLag1 = Lag1(ex.Select(f => f.MsGpuBusy).ToList());
-  var sims = ex.Where(f => !double.IsNaN(f.MsBetweenSimStart) && f.MsBetweenSimStart > 0).ToList();
-  s.SimStartShare = ex.Count > 0 ? sims.Count / (double)ex.Count : double.NaN;
+  s.GpuBusyLag1 = Lag1(presents.Select(f => f.MsGpuBusy).ToList());
+  var sims = presents.Where(f => !double.IsNaN(f.MsBetweenSimStart) && f.MsBetweenSimStart > 0).ToList();
+  s.SimStartShare = presents.Count > 0 ? sims.Count / (double)presents.Count : double.NaN;
   // Simulation markers count only when at least 10% of presents carry them. Otherwise dropShare is
   // 0 and cannot add evidence.
-  bool simsPresent = ex.Count > 0 && sims.Count >= 0.1 * ex.Count;
+  bool simsPresent = presents.Count > 0 && sims.Count >= 0.1 * presents.Count;
   double dropShare = simsPresent ? 1.0 - s.SimStartShare : 0.0;
   var evidence = new List<string>();
   if (sel.RepeatedRows > 0) evidence.Add("repeated display rows (driver frame generation)");
@@ -297,7 +295,7 @@ public class FrameStats {
    if (d.Length > 10) {   // the headline moves onto displayed frames
     // Only frame metrics move. Displayed*, Presented*, frame-generation and diagnostic fields keep
     // their values.
-    CopyFrameMetrics(Compute((IList<double>)disp), s);
+    CopyFrameMetrics(Compute(disp), s);
     s.MetricBasis = "displayed";
    }
   }

@@ -16,7 +16,7 @@ namespace GalriTix.Core {
             double mean = v.Average();
             // First-to-last change relative to the mean: 231.0 → 238.1 → 245.6 has mean 238.2, so
             // (245.6 - 231.0) / 238.2 ≈ +6%.
-            double first = 100.0 * (v[v.Count - 1] - v[0]) / mean;
+            double changePct = 100.0 * (v[v.Count - 1] - v[0]) / mean;
             bool rising = true, falling = true;
             // Strictly monotone only; two equal neighbours clear both flags.
             for (int i = 1; i < v.Count; i++) {
@@ -28,11 +28,11 @@ namespace GalriTix.Core {
                 }
             }
             string seq = string.Join(" → ", v.Select(x => x.ToString("0.0", Fmt.Inv))) + " fps";
-            if (rising && first >= MinChangePct) {
-                return "rising: " + seq + " (+" + first.ToString("0", Fmt.Inv) + "%)";
+            if (rising && changePct >= MinChangePct) {
+                return "rising: " + seq + " (+" + changePct.ToString("0", Fmt.Inv) + "%)";
             }
-            if (falling && -first >= MinChangePct) {
-                return "falling: " + seq + " (" + first.ToString("0", Fmt.Inv) + "%)";
+            if (falling && -changePct >= MinChangePct) {
+                return "falling: " + seq + " (" + changePct.ToString("0", Fmt.Inv) + "%)";
             }
             // pass 1 below the rest but no clear trend across them - the classic cold start
             double restMean = v.Skip(1).Average();

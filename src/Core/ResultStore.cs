@@ -158,7 +158,7 @@ namespace GalriTix.Core
                 if (check != null) ov.SettingsCheck = check.Trim();
                 // The note is written only once. Later renames keep the first note.
                 if (string.IsNullOrWhiteSpace(ov.Note))
-                    ov.Note = "Set in ZALRELIA Bench 1.4.1 (Results → Rename) on " + DateTime.Now.ToString("d MMM yyyy", Fmt.Inv) +
+                    ov.Note = "Set in ZALRELIA Bench " + AppInfo.Version + " (Results → Rename) on " + DateTime.Now.ToString("d MMM yyyy", Fmt.Inv) +
                               ". Display only: the measurements are unchanged.";
                 Json.Save(p, ov);
                 n++;
@@ -209,7 +209,7 @@ namespace GalriTix.Core
         {
             var st = r.Stats ?? new FrameStats();
             var tel = r.Telemetry ?? new TelemetrySummary();
-            var io = r.Settings ?? new BenchConfig();
+            var cfg = r.Settings ?? new BenchConfig();
             var sys = r.System ?? new SystemInfo();
             var t = r.SettingsTable ?? new Dictionary<string, string>();
             Func<string, string> T = k => t.TryGetValue(k, out string v) ? v : "";
@@ -220,40 +220,40 @@ namespace GalriTix.Core
                 r.Label,
                 string.IsNullOrEmpty(sys.Model) ? sys.Machine : sys.Model,
                 sys.Gpu, sys.GpuDriver, sys.Cpu,
-                ia(sys.RamGB, "0"),
+                CsvNum(sys.RamGB, "0"),
                 sys.PowerSource + (string.IsNullOrEmpty(sys.PowerMode) ? "" : " / " + sys.PowerMode),
-                io.PresetName,
+                cfg.PresetName,
                 T("Ray Tracing"),
-                io.Upscaler, T("Super Resolution Mode"),
-                io.FrameGen, io.Reflex,
+                cfg.Upscaler, T("Super Resolution Mode"),
+                cfg.FrameGen, cfg.Reflex,
                 T("Resolution"), T("Window Mode"), T("V-Sync"), T("Frame Rate Limit"),
                 r.Route, r.GameBuild ?? "",
                 r.Repetition.ToString(), r.RepetitionsTotal.ToString(),
-                ia(st.DurationSec, "0.0"), st.Frames.ToString(),
-                ia(st.AvgFps, "0.00"), ia(st.P1Fps, "0.00"), ia(st.P02Fps, "0.00"), ia(st.P01Fps, "0.00"),
-                ia(st.Low1AvgFps, "0.00"), ia(st.Low02AvgFps, "0.00"), ia(st.Low01AvgFps, "0.00"),
+                CsvNum(st.DurationSec, "0.0"), st.Frames.ToString(),
+                CsvNum(st.AvgFps, "0.00"), CsvNum(st.P1Fps, "0.00"), CsvNum(st.P02Fps, "0.00"), CsvNum(st.P01Fps, "0.00"),
+                CsvNum(st.Low1AvgFps, "0.00"), CsvNum(st.Low02AvgFps, "0.00"), CsvNum(st.Low01AvgFps, "0.00"),
                 st.Tail1Frames.ToString(), st.Tail02Frames.ToString(), st.Tail01Frames.ToString(),
                 st.Frames > 0 ? FrameStats.Reliability(st.Tail02Frames) : "",
-                ia(st.MinFps, "0.00"), ia(st.MaxFps, "0.00"),
+                CsvNum(st.MinFps, "0.00"), CsvNum(st.MaxFps, "0.00"),
                 st.MetricBasis, st.FrameGenDetected ? "yes" : "no",
-                ia(st.PresentedAvgFps, "0.00"), ia(st.PresentedP1Fps, "0.00"),
-                ia(st.DisplayedFps, "0.00"), ia(st.DisplayedP1Fps, "0.00"),
-                ia(st.DisplayedP02Fps, "0.00"), ia(st.DisplayedP01Fps, "0.00"),
+                CsvNum(st.PresentedAvgFps, "0.00"), CsvNum(st.PresentedP1Fps, "0.00"),
+                CsvNum(st.DisplayedFps, "0.00"), CsvNum(st.DisplayedP1Fps, "0.00"),
+                CsvNum(st.DisplayedP02Fps, "0.00"), CsvNum(st.DisplayedP01Fps, "0.00"),
                 st.RepeatedRows.ToString(),
-                ia(st.AvgFrameTimeMs, "0.000"), ia(st.P99FrameTimeMs, "0.000"), ia(st.StdDevFrameTimeMs, "0.000"),
-                st.Spikes.ToString(), ia(st.SpikesPerMin, "0.00"), st.Hitches.ToString(), ia(st.HitchesPerMin, "0.00"),
-                ia(st.GpuBusyPct, "0.0"), st.Bottleneck, ia(st.AvgPcLatencyMs, "0.00"),
-                ia(tel.GpuUtilAvg, "0.0"), ia(tel.GpuPowerAvg, "0.0"), ia(tel.GpuTempMax, "0"),
-                ia(tel.GpuClockAvg, "0"), ia(tel.VramMaxMB, "0"), ia(tel.CpuUtilAvg, "0.0"), ia(tel.BatteryAvgW, "0.0"),
+                CsvNum(st.AvgFrameTimeMs, "0.000"), CsvNum(st.P99FrameTimeMs, "0.000"), CsvNum(st.StdDevFrameTimeMs, "0.000"),
+                st.Spikes.ToString(), CsvNum(st.SpikesPerMin, "0.00"), st.Hitches.ToString(), CsvNum(st.HitchesPerMin, "0.00"),
+                CsvNum(st.GpuBusyPct, "0.0"), st.Bottleneck, CsvNum(st.AvgPcLatencyMs, "0.00"),
+                CsvNum(tel.GpuUtilAvg, "0.0"), CsvNum(tel.GpuPowerAvg, "0.0"), CsvNum(tel.GpuTempMax, "0"),
+                CsvNum(tel.GpuClockAvg, "0"), CsvNum(tel.VramMaxMB, "0"), CsvNum(tel.CpuUtilAvg, "0.0"), CsvNum(tel.BatteryAvgW, "0.0"),
                 r.SettingsVerification, string.Join(" | ", r.CaptureWarnings ?? new List<string>()),
                 r.LiveOverlayDuringCapture ? "on" : "off",
                 RunGrouping.ObsActive(r) ? "yes" : "no", r.ObsClipPath ?? "",
-                r.ObsClipOffsetSec >= 0d ? ia(r.ObsClipOffsetSec, "0.00") : "",
+                r.ObsClipOffsetSec >= 0d ? CsvNum(r.ObsClipOffsetSec, "0.00") : "",
                 tel.GpuUtilSource ?? "",
                 r.RouteId ?? "",
                 r.ToolVersion ?? "",
                 st.FrameGenEvidence ?? "",
-                ia(st.RenderedFps, "0.00"), ia(st.RenderedP1Fps, "0.00"), st.RenderedFpsSource ?? "",
+                CsvNum(st.RenderedFps, "0.00"), CsvNum(st.RenderedP1Fps, "0.00"), st.RenderedFpsSource ?? "",
                 r.Folder
             };
             return string.Join(",", vals.Select(Fmt.Csv));
@@ -578,7 +578,7 @@ namespace GalriTix.Core
         /// <summary>
         /// NaN is written as an empty cell rather than "NaN".
         /// </summary>
-        internal static string ia(double v, string f = "0.00")
+        internal static string CsvNum(double v, string f = "0.00")
         {
             return double.IsNaN(v) ? "" : v.ToString(f, Fmt.Inv);
         }
