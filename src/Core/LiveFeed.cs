@@ -63,7 +63,7 @@ namespace GalriTix.Core
             {
                 var name = cols[i].Trim();
                 // CPUStartQPC always wins; TimeInQPC is only taken while no QPC column has been found.
-                if ((name.Equals("CPUStartQPC", StringComparison.OrdinalIgnoreCase) || (_colQpc < 0 && name.Equals("TimeInQPC", StringComparison.OrdinalIgnoreCase)))) _colQpc = i;
+                if (name.Equals("CPUStartQPC", StringComparison.OrdinalIgnoreCase) || (_colQpc < 0 && name.Equals("TimeInQPC", StringComparison.OrdinalIgnoreCase))) _colQpc = i;
                 else if (name.Equals("MsBetweenPresents", StringComparison.OrdinalIgnoreCase)) _colFt = i;
                 else if (name.Equals("ProcessID", StringComparison.OrdinalIgnoreCase)) _colPid = i;
             }
@@ -89,7 +89,7 @@ namespace GalriTix.Core
                 _recent.Add((qpc, ft));
                 // Keeps 6 s, one more than the 5 s graph needs. For example, at a 10,000,000 Hz
                 // counter the cutoff is 60,000,000 ticks back.
-                long cutoff = qpc - 6 * (long)Stopwatch.Frequency;
+                long cutoff = qpc - 6 * Stopwatch.Frequency;
                 int drop = 0;
                 while (drop < _recent.Count && _recent[drop].qpc < cutoff) drop++;
                 if (drop > 0) _recent.RemoveRange(0, drop);
@@ -108,14 +108,14 @@ namespace GalriTix.Core
                 {
                     // Current fps from the last half-second at most.
                     long last = _recent[_recent.Count - 1].qpc;
-                    long window = last - (long)(Stopwatch.Frequency / 2);
+                    long window = last - Stopwatch.Frequency / 2;
                     double sum = 0; int n = 0;
                     for (int i = _recent.Count - 1; i >= 0 && _recent[i].qpc >= window; i--)
                     { sum += _recent[i].ft; n++; }
                     // Fps comes from the mean frame time, not from a mean of fps values. Frames of
                     // 16, 17 and 17 ms average 16.67 ms, which gives 60 fps.
                     if (n > 0) { s.FrameTimeMs = sum / n; s.Fps = 1000.0 / s.FrameTimeMs; }
-                    var cut5 = last - 5 * (long)Stopwatch.Frequency;
+                    var cut5 = last - 5 * Stopwatch.Frequency;
                     s.Last5s = _recent.Where(r => r.qpc >= cut5).Select(r => r.ft).ToArray();
                 }
                 s.Frames = _all.Count;

@@ -207,7 +207,7 @@ namespace GalriTix.Core
             Dictionary<string, object> status = resp.TryGetValue("requestStatus", out var rs) && rs is Dictionary<string, object> rsd ? rsd : new Dictionary<string, object>();
             // Only a boolean true result counts as success. A missing requestStatus fails with
             // code -1.
-            bool ok = status.TryGetValue("result", out var r) && r is bool && (bool)r;
+            bool ok = status.TryGetValue("result", out var r) && r is true;
             if (!ok)
             {
                 int code = status.TryGetValue("code", out var c) ? Convert.ToInt32(c) : -1;
@@ -219,7 +219,7 @@ namespace GalriTix.Core
         public bool IsRecording()
         {
             var d = Request("GetRecordStatus");
-            return d.TryGetValue("outputActive", out var v) && v is bool && (bool)v;
+            return d.TryGetValue("outputActive", out var v) && v is true;
         }
         public void StartRecord() { Request("StartRecord"); }
         /// <summary>

@@ -27,7 +27,7 @@ public class Route
         // One short numeric array per event, [T, kind, A, B, extended], so a file of thousands of
         // mouse moves stays one line per event.
         foreach (var e in Events)
-            f.Events.Add(new[] {Math.Round(e.T, 2), (double)(int)e.Kind, e.A, e.B, e.Extended ? 1 : 0});
+            f.Events.Add(new[] {Math.Round(e.T, 2), (int)e.Kind, e.A, e.B, e.Extended ? 1 : 0});
         Json.Save(path, f);
     }
 

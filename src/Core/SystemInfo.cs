@@ -189,7 +189,7 @@ namespace GalriTix.Core
         }
 
         /// <summary>Re-read the power rows (AC vs battery + Windows power mode). The power mode can only be
-        /// read here because it is a per-USER overlay scheme — the stealth launcher (SYSTEM) cannot see it.</summary>
+        /// read here because it is a per-USER overlay scheme — a process running as SYSTEM cannot see it.</summary>
         public static void RefreshPower(SystemInfo si)
         {
             // If the battery query throws, PowerSource keeps its earlier value.
@@ -254,7 +254,7 @@ namespace GalriTix.Core
                             object v = k.GetValue("HardwareInformation.qwMemorySize");
                             // A QWORD value comes back as long. A binary value is read from its
                             // first 8 bytes as a 64-bit byte count. Dividing by 2^30 gives GB.
-                            if (v is long) { long b = (long)v; return b / 1073741824.0; }
+                            if (v is long b) return b / 1073741824.0;
                             byte[] raw = v as byte[];
                             if (raw != null && raw.Length >= 8) return BitConverter.ToInt64(raw, 0) / 1073741824.0;
                         }

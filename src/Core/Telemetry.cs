@@ -21,8 +21,8 @@ namespace GalriTix.Core
         public double BatteryW { get; set; } = double.NaN;       // W drain on battery; negative while charging
     }
 
-    /// <summary>Averages / peaks over one run, for results.json — "utilization is how hard the
-    /// silicon works"; average power gives tokens-per-watt alongside the scored metric.</summary>
+    /// <summary>Averages / peaks over one run, saved in the run's summary.json; average power gives
+    /// fps per watt alongside the frame rate.</summary>
     public class TelemetrySummary
     {
         public double GpuUtilAvg { get; set; } = double.NaN;   // % — the whole GPU via NVML, else the game's 3D engines
