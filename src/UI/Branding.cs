@@ -140,7 +140,7 @@ namespace GalriTix.UI
         {
             var parts = (name ?? "").Split(new[] { ' ', '-', '_' }, StringSplitOptions.RemoveEmptyEntries);
             // Takes the first character of up to three words that start with a letter or digit.
-            // For example, "the zalrelia-bench crew" gives "TPB". With nothing usable, "PB" is
+            // For example, "the zalrelia-bench crew" gives "TZB". With nothing usable, "PB" is
             // returned.
             string s = new string(parts.Where(w => char.IsLetterOrDigit(w[0]))
                                        .Select(w => char.ToUpperInvariant(w[0]))
@@ -469,7 +469,7 @@ namespace GalriTix.UI
             using (var bg = new SolidBrush(Theme.Bg)) g.FillRectangle(bg, band);
             // The fixed seed gives every footer the same mountains.
             DrawInkMountains(g, band, 3);
-            string note = "ZALRELIA Bench 1.4.1  ·  unofficial fan tool, not affiliated with S-GAME"
+            string note = "ZALRELIA Bench " + AppInfo.Version + "  ·  unofficial fan tool, not affiliated with S-GAME"
                         + "  ·  frame capture: Intel PresentMon";
             TextRenderer.DrawText(g, note, Theme.Small,
                 new Point(band.X + Theme.S(24), band.Y + (band.Height - Theme.S(14)) / 2),

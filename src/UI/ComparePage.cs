@@ -213,7 +213,6 @@ namespace GalriTix.UI
                 var sec = m.Secondary == null ? new List<double>() : runs.Select(m.Secondary).Where(v => !double.IsNaN(v)).ToList();
 
                 var first = runs[0];
-                var per = runs.Count == 1 ? null : runs;
                 double v0 = vals.Average(), sec0 = sec.Count > 0 ? sec.Average() : double.NaN;
                 bool pooled = false;
 

@@ -52,11 +52,11 @@ namespace GalriTix.UI {
             int top = (Height - box) / 2;
             // Indeterminate counts as on for the box colours; only the mark drawn inside differs.
             bool on = CheckState != CheckState.Unchecked;
-            Color just = !Enabled ? Theme.Surface2 : on ? (_hover ? Theme.AccentHover : Theme.Accent) : Theme.Input;
+            Color boxFill = !Enabled ? Theme.Surface2 : on ? (_hover ? Theme.AccentHover : Theme.Accent) : Theme.Input;
             Color edge = !Enabled ? Theme.Border : on ? (_hover ? Theme.AccentHover : Theme.Accent) : Theme.Mix(Theme.Border, Theme.Text, _hover ? 0.5f : 0.28f);
             Theme.Smooth(g);
             using (var path = Theme.Round(new RectangleF(pad + 0.5f, top + 0.5f, box - 1f, box - 1f), Theme.Sf(3f)))
-            using (var fill = new SolidBrush(just)) using (var pen = new Pen(edge, Theme.Sf(1.2f))) {
+            using (var fill = new SolidBrush(boxFill)) using (var pen = new Pen(edge, Theme.Sf(1.2f))) {
                 g.FillPath(fill, path); g.DrawPath(pen, path);
             }
             if (CheckState == CheckState.Checked) {
@@ -90,15 +90,15 @@ namespace GalriTix.UI {
         public int HeightFor(int width) {
             // Too narrow a width or empty text gives a single line.
             if (width <= Theme.S(8) || string.IsNullOrEmpty(Text)) return LineHeight;
-            int oneLine = TextRenderer.MeasureText("Ag", Font, new Size(width - Theme.S(2), 0), W).Height;
-            int needed = TextRenderer.MeasureText(Text, Font, new Size(width - Theme.S(2), 0), W).Height;
+            int oneLine = TextRenderer.MeasureText("Ag", Font, new Size(width - Theme.S(2), 0), WrapFlags).Height;
+            int needed = TextRenderer.MeasureText(Text, Font, new Size(width - Theme.S(2), 0), WrapFlags).Height;
             // The text height is divided by the height of one line and rounded, then clamped to
             // 1..MaxLines. For example, oneLine 16 and needed 48 give 3 lines, so the height is
             // LineHeight + 2 * 16.
             int lines = Math.Max(1, Math.Min(MaxLines, (int)Math.Round((double)needed / Math.Max(1, oneLine))));
             return LineHeight + (lines - 1) * oneLine;
         }
-        const TextFormatFlags W = TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak;
+        const TextFormatFlags WrapFlags = TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak;
     }
 
     public class WrapRow : FlowLayoutPanel, IHeightForWidth {
@@ -315,7 +315,7 @@ namespace GalriTix.UI {
                 int x = Padding.Left, w = Math.Max(Theme.S(60), Width - Padding.Left - Padding.Right), y = Top0;
                 // For example, w = 400 and LabelPct = 46 give a 184 px label column and a 216 px
                 // value column.
-                int half = w * LabelPct / 100, after = 0;
+                int labelW = w * LabelPct / 100, after = 0;
                 foreach (var r in _rows) {
                     if (r.Hidden) continue;
                     // Rows whose control and label were both hidden directly are skipped too; wide
@@ -326,7 +326,7 @@ namespace GalriTix.UI {
                     after = r.Ctrl == null ? 0 : RowGap;
                     if (r.Ctrl == null) { y += r.Height; continue; }
                     if (r.Wide) { r.Ctrl.SetBounds(x, y, w, r.Height); y += r.Height + RowGap; continue; }
-                    int cw = w - half;
+                    int cw = w - labelW;
                     bool fit = r.Ctrl is IHeightForWidth;
                     int cwant = fit ? ((IHeightForWidth)r.Ctrl).HeightFor(cw) : r.Ctrl.Height;
                     int rh = Math.Max(MinRowHeight, cwant);
@@ -334,11 +334,11 @@ namespace GalriTix.UI {
                     // first line instead of centring on the whole block; for example, with
                     // MinRowHeight 28 and a 20 px label it sits 4 px below the row top.
                     int yl = fit && cwant > MinRowHeight ? y + (MinRowHeight - Theme.S(20)) / 2 : y + (rh - Theme.S(20)) / 2;
-                    r.Label.SetBounds(x, yl, half - Theme.S(8), Theme.S(20));
-                    r.Ctrl.SetBounds(x + half, y + (rh - cwant) / 2, cw, cwant);
+                    r.Label.SetBounds(x, yl, labelW - Theme.S(8), Theme.S(20));
+                    r.Ctrl.SetBounds(x + labelW, y + (rh - cwant) / 2, cw, cwant);
                     y += rh;
                     // The hint sits under the value column and adds S(16) to the row.
-                    if (r.Hint != null) { r.Hint.SetBounds(x + half, y, w - half, Theme.S(16)); y += Theme.S(16); }
+                    if (r.Hint != null) { r.Hint.SetBounds(x + labelW, y, w - labelW, Theme.S(16)); y += Theme.S(16); }
                     y += RowGap;
                 }
                 if (AutoHeight) {

@@ -39,7 +39,7 @@ namespace GalriTix.UI
     {
         Config=AppConfig.Load();
         Branding.Config=Config;
-        Text="ZALRELIA Bench 1.4.1"+" — Phantom Blade Zero benchmark (unofficial)"+(Branding.Name.Length>0?"  ·  "+Branding.Name:"");
+        Text="ZALRELIA Bench "+AppInfo.Version+" — Phantom Blade Zero benchmark (unofficial)"+(Branding.Name.Length>0?"  ·  "+Branding.Name:"");
         BackColor=Theme.Bg;ForeColor=Theme.Text;Font=Theme.Body;
         StartPosition=FormStartPosition.CenterScreen;
         // window size comes out of the theme scale: 1400x900 at 100% now, and on a smaller
@@ -71,7 +71,7 @@ namespace GalriTix.UI
         AddPage("Setup","\uE713",Setup);
 
         // nav footer
-        var ver=Ui.Lbl("v1.4.1  ·  unofficial tool\nnot affiliated with S-GAME",Theme.Small,Theme.Faint);
+        var ver=Ui.Lbl("v"+AppInfo.Version+"  ·  unofficial tool\nnot affiliated with S-GAME",Theme.Small,Theme.Faint);
         ver.Dock=DockStyle.Bottom;ver.Height=Theme.S(44);ver.Padding=new Padding(Theme.S(18),0,0,0);
         _nav.Controls.Add(ver);
 
@@ -151,9 +151,9 @@ namespace GalriTix.UI
         // less a 12 gap. At 100% scale with 600 available, that is 300 for the title and 288 for
         // the detail.
         int tx=pad+Theme.S(20),avail=_stAbort.Left-tx-Theme.S(16);
-        int a=Math.Min(Theme.S(380),avail/2);
-        _stTitle.SetBounds(tx,(H-Theme.S(20))/2,a,Theme.S(20));
-        _stDetail.SetBounds(tx+a+Theme.S(12),(H-Theme.S(18))/2+Theme.S(1),avail-a-Theme.S(12),Theme.S(18));
+        int titleW=Math.Min(Theme.S(380),avail/2);
+        _stTitle.SetBounds(tx,(H-Theme.S(20))/2,titleW,Theme.S(20));
+        _stDetail.SetBounds(tx+titleW+Theme.S(12),(H-Theme.S(18))/2+Theme.S(1),avail-titleW-Theme.S(12),Theme.S(18));
     }
 
     void Startup()
@@ -275,7 +275,7 @@ namespace GalriTix.UI
             return;
         }
         // Launching through Steam while Steam isn't the active Steam session makes it prompt the user to
-        // take the session over from whatever holds it (the steamdeck doing a shader-cache download in the
+        // take the session over from whatever holds it (the Steam Deck doing a shader-cache download in the
         // background is the classic case). Say so before anything is changed, and let it be cancelled.
         if(Config.Launch==LaunchMethod.Steam&&Config.AskBeforeSteamLaunch)
         {
@@ -323,7 +323,7 @@ namespace GalriTix.UI
         return go;
     }
 
-    // ---- handset hotkeys -----------------------------------------------
+    // ---- global hotkeys -----------------------------------------------
     const int WM_HOTKEY=0x0312,HK_START=0xB001,HK_ABORT=0xB002;
     bool _hotkeys;
     /// <summary>the arming beep has played and nothing has been released since</summary>
@@ -353,16 +353,16 @@ namespace GalriTix.UI
         if(on)
         {
             // 0x4000 is MOD_NOREPEAT, so holding F9 or F10 sends one message, not a stream.
-            bool start=RegisterHotKey(Handle,HK_START,0x4000 /*NOREPEAT*/,(uint)Keys.F9);
-            bool stop=RegisterHotKey(Handle,HK_ABORT,0x4000,(uint)Keys.F10);
+            bool startOk=RegisterHotKey(Handle,HK_START,0x4000 /*MOD_NOREPEAT*/,(uint)Keys.F9);
+            bool abortOk=RegisterHotKey(Handle,HK_ABORT,0x4000,(uint)Keys.F10);
             // A failed registration is only logged; the session still runs and the controller
             // chord may still work.
-            if(!start||!stop)Log.Warn("Could not register F9/F10 (another app may own them).");
-            ushort ch=GamepadChords.MaskOf(Config.GamepadChord);
+            if(!startOk||!abortOk)Log.Warn("Could not register F9/F10 (another app may own them).");
+            ushort mask=GamepadChords.MaskOf(Config.GamepadChord);
             // A zero mask means no chord is configured, so the gamepad watcher is never started.
-            if(ch!=0)
+            if(mask!=0)
             {
-                try{_pad.Start(ch);if(!_pad.Running)Log.Warn("Controller chord unavailable (XInput not found).");}
+                try{_pad.Start(mask);if(!_pad.Running)Log.Warn("Controller chord unavailable (XInput not found).");}
                 catch(Exception ex){Log.Warn("Controller chord unavailable: "+ex.Message);}
             }
         }
@@ -527,9 +527,9 @@ namespace GalriTix.UI
             "Switch to the game, stand at the start spot, press F9 to start recording and F9 again to stop. F10 cancels.");
         Log.Info("Route recorder armed for '"+name+"'");
     }
-    void OnRecordHotkey(bool stop)
+    void OnRecordHotkey(bool cancel)
     {
-        if(stop)
+        if(cancel)
         {
             // A cancel ends an active recording with an empty name and saves nothing.
             if(_recorder.Recording)_recorder.End("");
@@ -564,7 +564,7 @@ namespace GalriTix.UI
         Bench.RefreshRoutes(file);
     }
 
-    /// <summary>the handset side of the chord</summary>
+    /// <summary>the controller side of the chord</summary>
     void OnChord(ChordEvent ev)
     {
         // Chord events are ignored whenever hotkeys are off.

@@ -346,7 +346,7 @@ namespace GalriTix.UI
             _tP1.Set(Fmt.F1(st.P1Fps), "FPS", hasP02 ? st.Tail1Frames + " tail frames · " + rel
                 : "avg of worst 1%: " + Fmt.F1(st.Low1AvgFps));
             _tip.SetToolTip(_tP1, "1% low = 1000 / 99th-percentile frame time (PresentMon's definition).\n" +
-                (hasP02 ? st.Tail1Frames + " frame(s) sit beyond it (" + rel + "; OK from " + 20 + ").\n" : "") +
+                (hasP02 ? st.Tail1Frames + " frame(s) sit beyond it (" + rel + "; OK from " + FrameStats.ReliableTail + ").\n" : "") +
                 "Avg of the worst 1%: " + Fmt.F1(st.Low1AvgFps) + " fps (CapFrameX-style).");
             _tP02.AccentColor = !hasP02 ? Theme.Faint : rel2 == "OK" ? Theme.Gold : rel2 == "rough" ? Theme.Warn : Theme.Faint;
             _tP02.Set(Fmt.F1(st.P02Fps), "FPS", hasP02 ? st.Tail02Frames + " tail frames · " + rel2 : "not measured (older run)");
@@ -357,7 +357,7 @@ namespace GalriTix.UI
             _tip.SetToolTip(_tP02, hasP02
                 ? "0.2% low = 1000 / 99.8th-percentile frame time: the smoothness of the worst moments.\n" +
                   st.Tail02Frames + " frame(s) sit beyond it in this run (" + rel2 + "). It is repeatable from about " +
-                  20 + " —\n" + FrameStats.FramesNeeded(0.002).ToString("N0", Fmt.Inv) + " frames, ≈" + Fmt.F0(p02NeedS) +
+                  FrameStats.ReliableTail + " —\n" + FrameStats.FramesNeeded(0.002).ToString("N0", Fmt.Inv) + " frames, ≈" + Fmt.F0(p02NeedS) +
                   " s at this frame rate. The sheet summary pools every pass of a\nconfiguration, so three passes usually get there.\n\n" +
                   "0.1% low " + Fmt.F1(st.P01Fps) + " fps (" + st.Tail01Frames + " tail frames)  ·  avg of worst 0.2%: " + Fmt.F1(st.Low02AvgFps) + " fps"
                 : "Saved by an older version without its frame times.");
@@ -370,7 +370,7 @@ namespace GalriTix.UI
             _tip.SetToolTip(_tStutter, "Spikes: frames > 2× the median of the previous 30 frames and ≥ 4 ms slower.\n" +
                 "Hitches: frames that took longer than 50 ms.\n" +
                 "Per minute so runs of different length compare. " + Fmt.F2(st.SpikeTimePct) + "% of the capture time was spent in spikes.");
-            _tGpu.Set(double.IsNaN(st.GpuBusyPct) ? "—" : Fmt.F0(st.GpuBusyPct), "%", string.IsNullOrEmpty(st.Bottleneck) ? "" : st.Bottleneck);
+            _tGpu.Set(double.IsNaN(st.GpuBusyPct) ? "—" : Fmt.F0(st.GpuBusyPct), "%", st.Bottleneck ?? "");
 
             // FPS chart: one sample per 0.5 s so a 20 minute run isn't 2400 points
             _fpsChart.Series.Clear(); _fpsChart.RefLines.Clear();
@@ -398,20 +398,20 @@ namespace GalriTix.UI
             _cFrames.SetPairs(new Dictionary<string, string>
             {
                 ["Min / Max (fastest 1%)"] = Fmt.F1(st.MinFps) + " / " + Fmt.F0(st.MaxFps),
-                ["5% low"] = gm(st.P5Fps, " fps", "0.0"),
-                ["0.1% low"] = gm(st.P01Fps, " fps", "0.0") + (double.IsNaN(st.Low01AvgFps) ? "" : "  (avg " + Fmt.F1(st.Low01AvgFps) + ")"),
+                ["5% low"] = WithUnit(st.P5Fps, " fps", "0.0"),
+                ["0.1% low"] = WithUnit(st.P01Fps, " fps", "0.0") + (double.IsNaN(st.Low01AvgFps) ? "" : "  (avg " + Fmt.F1(st.Low01AvgFps) + ")"),
                 ["Tail frames 1 / 0.2 / 0.1%"] = hasP02 ? st.Tail1Frames + " / " + st.Tail02Frames + " / " + st.Tail01Frames : "—",
                 ["0.2% / 0.1% reliability"] = hasP02 ? rel2 + " / " + FrameStats.Reliability(st.Tail01Frames) : "—",
-                ["Displayed FPS / 1% low"] = double.IsNaN(st.DisplayedFps) ? "—" : gm(st.DisplayedFps, "", "0.0") + " / " + gm(st.DisplayedP1Fps, " fps", "0.0"),
+                ["Displayed FPS / 1% low"] = double.IsNaN(st.DisplayedFps) ? "—" : WithUnit(st.DisplayedFps, "", "0.0") + " / " + WithUnit(st.DisplayedP1Fps, " fps", "0.0"),
                 ["Frame generation"] = FrameGenText(r),
                 ["Rendered (real) frames"] = double.IsNaN(st.RenderedFps) ? "—"
-                    : gm(st.RenderedFps, " fps", "0.0") + (double.IsNaN(st.RenderedP1Fps) ? "" : "  ·  1% low " + gm(st.RenderedP1Fps, " fps", "0.0")) +
+                    : WithUnit(st.RenderedFps, " fps", "0.0") + (double.IsNaN(st.RenderedP1Fps) ? "" : "  ·  1% low " + WithUnit(st.RenderedP1Fps, " fps", "0.0")) +
                       "  (" + st.RenderedFpsSource + ")",
-                ["Presented avg / 1% low"] = gm(st.PresentedAvgFps, "", "0.0") + " / " + gm(st.PresentedP1Fps, " fps", "0.0"),
-                ["Frame pacing Δ"] = gm(st.AvgDeltaMs, " ms", "0.00"),
-                ["CPU busy / frame"] = gm(st.AvgCpuBusyMs, " ms", "0.00"),
-                ["GPU busy / frame"] = gm(st.AvgGpuBusyMs, " ms", "0.00"),
-                ["PC latency"] = gm(st.AvgPcLatencyMs, " ms", "0.0"),
+                ["Presented avg / 1% low"] = WithUnit(st.PresentedAvgFps, "", "0.0") + " / " + WithUnit(st.PresentedP1Fps, " fps", "0.0"),
+                ["Frame pacing Δ"] = WithUnit(st.AvgDeltaMs, " ms", "0.00"),
+                ["CPU busy / frame"] = WithUnit(st.AvgCpuBusyMs, " ms", "0.00"),
+                ["GPU busy / frame"] = WithUnit(st.AvgGpuBusyMs, " ms", "0.00"),
+                ["PC latency"] = WithUnit(st.AvgPcLatencyMs, " ms", "0.0"),
                 ["Present mode"] = st.PresentMode,
                 ["API · tearing"] = st.Api + " · " + (st.Tearing ? "allowed" : "off") + (st.SyncInterval > 0 ? " · vsync " + st.SyncInterval : ""),
                 ["Frame types"] = string.IsNullOrEmpty(st.FrameTypes) ? "—" : st.FrameTypes,
@@ -424,14 +424,14 @@ namespace GalriTix.UI
             var tel = r.Telemetry ?? new TelemetrySummary();
             _cHw.SetPairs(new Dictionary<string, string>
             {
-                ["GPU load"] = gm(tel.GpuUtilAvg, " %", "0") + (string.IsNullOrEmpty(tel.GpuUtilSource) ? "" : "  (" + tel.GpuUtilSource + ")"),
-                ["GPU power avg / max"] = double.IsNaN(tel.GpuPowerAvg) ? "—" : gm(tel.GpuPowerAvg, " W", "0") + " / " + gm(tel.GpuPowerMax, " W", "0"),
-                ["GPU temp avg / max"] = double.IsNaN(tel.GpuTempAvg) ? "—" : gm(tel.GpuTempAvg, " °C", "0") + " / " + gm(tel.GpuTempMax, " °C", "0"),
-                ["GPU clock"] = gm(tel.GpuClockAvg, " MHz", "0"),
+                ["GPU load"] = WithUnit(tel.GpuUtilAvg, " %", "0") + (string.IsNullOrEmpty(tel.GpuUtilSource) ? "" : "  (" + tel.GpuUtilSource + ")"),
+                ["GPU power avg / max"] = double.IsNaN(tel.GpuPowerAvg) ? "—" : WithUnit(tel.GpuPowerAvg, " W", "0") + " / " + WithUnit(tel.GpuPowerMax, " W", "0"),
+                ["GPU temp avg / max"] = double.IsNaN(tel.GpuTempAvg) ? "—" : WithUnit(tel.GpuTempAvg, " °C", "0") + " / " + WithUnit(tel.GpuTempMax, " °C", "0"),
+                ["GPU clock"] = WithUnit(tel.GpuClockAvg, " MHz", "0"),
                 ["VRAM peak"] = double.IsNaN(tel.VramMaxMB) ? "—" : (tel.VramMaxMB / 1024.0).ToString("0.0", Fmt.Inv) + " GB",
-                ["CPU load"] = gm(tel.CpuUtilAvg, " %", "0"),
-                ["RAM peak"] = gm(tel.RamMaxGB, " GB"),
-                ["System draw (battery)"] = gm(tel.BatteryAvgW, " W"),
+                ["CPU load"] = WithUnit(tel.CpuUtilAvg, " %", "0"),
+                ["RAM peak"] = WithUnit(tel.RamMaxGB, " GB"),
+                ["System draw (battery)"] = WithUnit(tel.BatteryAvgW, " W"),
                 ["Sensors"] = string.IsNullOrEmpty(tel.Source) ? "—" : tel.Source
             });
 
@@ -713,6 +713,6 @@ namespace GalriTix.UI
         /// NaN shows as a dash. Numbers always use the invariant format, whatever the user's
         /// culture.
         /// </summary>
-        internal static string gm(double v, string unit, string f = "0.0") => double.IsNaN(v) ? "—" : v.ToString(f, Fmt.Inv) + unit;
+        internal static string WithUnit(double v, string unit, string f = "0.0") => double.IsNaN(v) ? "—" : v.ToString(f, Fmt.Inv) + unit;
     }
 }

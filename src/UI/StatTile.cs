@@ -96,7 +96,7 @@ namespace GalriTix.UI
             }
             // Every point of shrink moves the value down one scaled pixel. For example, a regular
             // tile shrunk from 26 to 20pt draws 6 scaled pixels lower.
-            int valueY = Theme.S(Hero ? 40 : 40) + (int)((Hero ? 40f : 26f) - fontSize) * Theme.S(1);
+            int valueY = Theme.S(40) + (int)((Hero ? 40f : 26f) - fontSize) * Theme.S(1);
             TextRenderer.DrawText(g, Value, f, new Point(Theme.S(12), valueY), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             if (!string.IsNullOrEmpty(Unit))
                 TextRenderer.DrawText(g, Unit, Theme.SmallBold, new Point(Theme.S(14) + measured.Width, valueY + measured.Height - Theme.S(22)), Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
