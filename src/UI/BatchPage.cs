@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using GalriTix.Core;
-using MBox = System.Windows.Forms.MessageBox;
 
 namespace GalriTix.UI
 {
@@ -205,7 +204,7 @@ namespace GalriTix.UI
                                 .Select(p => p.Name).ToList();
             if (missing.Count > 0)
             {
-                MBox.Show(this, "The recorded route of " + string.Join(", ", missing) + " isn't in this PC's Routes folder.\n\n" +
+                MessageBox.Show(this, "The recorded route of " + string.Join(", ", missing) + " isn't in this PC's Routes folder.\n\n" +
                           "Record it in Setup → Routes, or untick the preset.", "ZALRELIA Bench");
                 return;
             }

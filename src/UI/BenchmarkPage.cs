@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using GalriTix.Core;
-using MBox = System.Windows.Forms.MessageBox;
-using MBoxBtn = System.Windows.Forms.MessageBoxButtons;
-using Fmt = GalriTix.Core.Fmt;
 
 namespace GalriTix.UI
 {
@@ -192,8 +189,8 @@ namespace GalriTix.UI
             // The current desktop size is added when it isn't one of the common sizes. Sorting is
             // by pixel count, so 1920 x 1080 (2,073,600) comes before 2560 x 1440 (3,686,400).
             if (curW > 0 && curH > 0 && !list.Contains((curW, curH))) list.Add((curW, curH));
-            foreach (var r in list.OrderBy(r => r.Item1 * r.Item2))
-                _res.Items.Add(r.Item1 + " x " + r.Item2 + (r.Item1 == curW && r.Item2 == curH ? "  (desktop)" : ""));
+            foreach (var r in list.OrderBy(r => r.W * r.H))
+                _res.Items.Add(r.W + " x " + r.H + (r.W == curW && r.H == curH ? "  (desktop)" : ""));
         }
 
         /// <summary>Re-number the resolution list after a desktop monitor change.</summary>
@@ -323,8 +320,8 @@ namespace GalriTix.UI
                 var clash = _presetList.FirstOrDefault(x => !x.BuiltIn &&
                     (string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(x.FilePath, file, StringComparison.OrdinalIgnoreCase)));
-                if (clash != null && MBox.Show(this, "Replace your preset '" + clash.Name + "'?", "ZALRELIA Bench",
-                        MBoxBtn.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                if (clash != null && MessageBox.Show(this, "Replace your preset '" + clash.Name + "'?", "ZALRELIA Bench",
+                        MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 var p = new BenchPreset { Name = name, Note = dlg.Note,
                                           Bench = bench, Run = GetRunOptions(),
                                           DesktopResolution = dlg.DesktopResolution && desk };
@@ -332,7 +329,7 @@ namespace GalriTix.UI
                 // desktop size to Resolve, so the preset follows each machine's own desktop.
                 if (p.DesktopResolution) { p.Bench.ResX = 0; p.Bench.ResY = 0; }
                 try { Presets.Save(p); }
-                catch (Exception ex) { MBox.Show(this, "Could not save the preset: " + ex.Message, "ZALRELIA Bench"); return; }
+                catch (Exception ex) { MessageBox.Show(this, "Could not save the preset: " + ex.Message, "ZALRELIA Bench"); return; }
                 RefreshPresets(p.Name);
                 F.SetStatus(Theme.Good, "Preset saved: " + p.Name, Presets.PathFor(p.Name));
             }
@@ -342,10 +339,10 @@ namespace GalriTix.UI
         {
             var p = _presets.SelectedItem as BenchPreset;
             if (p == null || p.BuiltIn) return;
-            if (MBox.Show(this, "Remove your preset '" + p.Name + "'?\nIts file in the Presets folder is deleted.",
-                    "ZALRELIA Bench", MBoxBtn.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            if (MessageBox.Show(this, "Remove your preset '" + p.Name + "'?\nIts file in the Presets folder is deleted.",
+                    "ZALRELIA Bench", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try { Presets.Delete(p); }
-            catch (Exception ex) { MBox.Show(this, ex.Message, "ZALRELIA Bench"); return; }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "ZALRELIA Bench"); return; }
             RefreshPresets(null);
             F.SetStatus(Theme.Faint, "Preset removed", p.Name);
         }
@@ -405,9 +402,9 @@ namespace GalriTix.UI
                 string name = Path.GetFileNameWithoutExtension(p);
                 try
                 {
-                    var rt = Route.Load(p);
-                    secs = rt.LengthMs / 1000.0;
-                    if (!string.IsNullOrWhiteSpace(rt.Name)) name = rt.Name;
+                    var route = Route.Load(p);
+                    secs = route.LengthMs / 1000.0;
+                    if (!string.IsNullOrWhiteSpace(route.Name)) name = route.Name;
                 }
                 catch { /* listed by filename if unreadable */ }
                 _route.Items.Add(new RouteItem
@@ -456,7 +453,7 @@ namespace GalriTix.UI
                 F.SetStatus(note.Length > 0 ? Theme.Warn : Theme.Good, "Loaded the game's current settings",
                     cur.Describe() + note);
             }
-            catch (Exception ex) { MBox.Show(this, "Could not read the game settings:\n" + ex.Message, "ZALRELIA Bench"); }
+            catch (Exception ex) { MessageBox.Show(this, "Could not read the game settings:\n" + ex.Message, "ZALRELIA Bench"); }
         }
 
         void StartClicked()
@@ -465,7 +462,7 @@ namespace GalriTix.UI
             var run = GetRunOptions();
             if (run.Route == RouteKind.RecordedRoute && !File.Exists(run.RouteFile))
             {
-                MBox.Show(this, "Pick a recorded route, or record one in Setup → Routes.", "ZALRELIA Bench"); return;
+                MessageBox.Show(this, "Pick a recorded route, or record one in Setup → Routes.", "ZALRELIA Bench"); return;
             }
             if (!F.Config.FirstRunTipsShown)
             {
@@ -486,7 +483,7 @@ namespace GalriTix.UI
                     ". Settings that live only in the game's menu (upscaler method, frame generation, Reflex) are not changed.";
                 // Cancelling returns without starting and without marking the tips as shown, so
                 // they appear again on the next Start.
-                if (MBox.Show(this, msg, "ZALRELIA Bench — first run", MBoxBtn.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
+                if (MessageBox.Show(this, msg, "ZALRELIA Bench — first run", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
                     return;
                 F.Config.FirstRunTipsShown = true;
             }
@@ -613,7 +610,7 @@ namespace GalriTix.UI
             }
             // The duration is clamped to the control's range of 10..900 s, so an out-of-range
             // saved value can't throw.
-            _dur.Value = Math.Max(_dur.Minimum, Math.Min(_dur.Maximum, (decimal)o.DurationSeconds));
+            _dur.Value = Math.Max(_dur.Minimum, Math.Min(_dur.Maximum, o.DurationSeconds));
             _trigger.SelectedIndex = o.Trigger == StartTrigger.BootSequence ? 1 : 0;
             // This matches the Passes control's range of 1..10.
             _reps.Value = Math.Max(1, Math.Min(10, o.Repetitions));

@@ -44,7 +44,7 @@ namespace GalriTix.UI
                 Ui.Btn("Detect", delegate { Detect(); }, false, 70)), null);
             _game.AddRow("Settings file", Ui.PathRow(_ini,
                 Ui.Btn("Browse", delegate { BrowseFile(_ini, "GameUserSettings.ini|GameUserSettings.ini|INI|*.ini"); }, false, 80),
-                Ui.Btn("Open", delegate { OpenFolder(System.IO.Path.GetDirectoryName(_ini.Text)); }, false, 70)), null);
+                Ui.Btn("Open", delegate { OpenFolder(Path.GetDirectoryName(_ini.Text)); }, false, 70)), null);
             _game.AddRow("Save games folder", Ui.PathRow(_saves,
                 Ui.Btn("Open", delegate { OpenFolder(_saves.Text); }, false, 70)), null);
             _launch = DarkCombo.Of(new[] { "Through Steam (recommended)", "Run the exe directly" });
@@ -328,7 +328,7 @@ namespace GalriTix.UI
                 {
                     // A malformed path in the box only costs the dialog its starting folder. It
                     // does not stop the dialog from opening.
-                    if (System.IO.File.Exists(box.Text)) dlg.InitialDirectory = System.IO.Path.GetDirectoryName(box.Text);
+                    if (File.Exists(box.Text)) dlg.InitialDirectory = Path.GetDirectoryName(box.Text);
                 }
                 catch { }
                 // A chosen file is saved to config and disk at once. Cancel leaves the box
@@ -346,7 +346,7 @@ namespace GalriTix.UI
         {
             // The folder is quoted so paths with spaces reach Explorer as one argument. A missing
             // folder or a failed start does nothing.
-            try { if (System.IO.Directory.Exists(dir)) Process.Start("explorer.exe", "\"" + dir + "\""); } catch { }
+            try { if (Directory.Exists(dir)) Process.Start("explorer.exe", "\"" + dir + "\""); } catch { }
         }
 
         void TestPresentMon()
@@ -354,7 +354,7 @@ namespace GalriTix.UI
             // Saving first makes the test use the trimmed path that will actually be stored.
             SaveToConfig();
             var exe = F.Config.PresentMonPath;
-            if (!System.IO.File.Exists(exe))
+            if (!File.Exists(exe))
             {
                 MessageBox.Show(this, "PresentMon.exe not found:\n" + exe, "ZALRELIA Bench");
                 return;
@@ -365,11 +365,11 @@ namespace GalriTix.UI
                 // A fixed temp file name is used, and any file left from an earlier test is
                 // deleted first. Otherwise the existence check below could report success from a
                 // stale capture.
-                var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "galritix_pmtest.csv");
+                var tmp = Path.Combine(Path.GetTempPath(), "galritix_pmtest.csv");
                 string msg; bool ok = false;
                 try
                 {
-                    if (System.IO.File.Exists(tmp)) System.IO.File.Delete(tmp);
+                    if (File.Exists(tmp)) File.Delete(tmp);
                     // The capture ends on its own after 3 s. A named session with
                     // --stop_existing_session keeps a leftover session from an earlier test from
                     // blocking this one.
@@ -387,7 +387,7 @@ namespace GalriTix.UI
                         int procs = frames.GroupBy(fr => fr.Pid).Count();
                         // Success means only that the CSV exists. The frame and process counts are
                         // reported from whatever ParseCsv read.
-                        ok = System.IO.File.Exists(tmp);
+                        ok = File.Exists(tmp);
                         msg = ok ? "PresentMon works: " + frames.Count + " frames from " + procs + " process(es) in 3 s."
                                  : "PresentMon did not write a capture.\n" + outp.Trim();
                     }
@@ -449,7 +449,7 @@ namespace GalriTix.UI
         {
             string f = Branding.LogoFile;
             // With no logo, the avatar shows initials instead.
-            _logoInfo.Text = f != null ? "Logo: branding\\" + System.IO.Path.GetFileName(f) : "No logo yet — your initials are shown. Choose a PNG or JPG (square works best).";
+            _logoInfo.Text = f != null ? "Logo: branding\\" + Path.GetFileName(f) : "No logo yet — your initials are shown. Choose a PNG or JPG (square works best).";
             _logoInfo.ForeColor = f != null ? Theme.Good : Theme.Muted;
             _avatar.Invalidate();
             F.RefreshHeader();
@@ -467,7 +467,7 @@ namespace GalriTix.UI
                 {
                     Branding.SetLogo(dlg.FileName);
                     RefreshLogo();
-                    F.SetStatus(Theme.Good, "Channel logo added", System.IO.Path.GetFileName(dlg.FileName));
+                    F.SetStatus(Theme.Good, "Channel logo added", Path.GetFileName(dlg.FileName));
                 }
                 catch (Exception e) { MessageBox.Show(this, "Could not use that image: " + e.Message, "ZALRELIA Bench"); }
             }
@@ -495,7 +495,7 @@ namespace GalriTix.UI
             if (_padTimer != null) { _padTimer.Stop(); _padTimer.Dispose(); }
             var pad = new GamepadWatcher();
             var det = new ChordDetector();
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             string chord = GamepadChords.Short(F.Config.GamepadChord);
             bool sawArmed = false, sawStart = false, sawAbort = false;
             // Polls about 30 times a second, on the UI thread, so the tick handler can write the
